@@ -1,0 +1,50 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.Resources;
+using System.Runtime.CompilerServices;
+
+namespace DorbeVex.Features.Upgrade.Properties
+{
+	[GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0"), DebuggerNonUserCode, CompilerGenerated]
+	internal class Resources
+	{
+		private static ResourceManager resourceMan;
+
+		private static CultureInfo resourceCulture;
+
+		[EditorBrowsable(EditorBrowsableState.Advanced)]
+		internal static ResourceManager ResourceManager
+		{
+			get
+			{
+				bool notCreated = Resources.resourceMan == null;
+				if (notCreated)
+				{
+					Resources.resourceMan = new ResourceManager(l.cw(-976459372), typeof(Resources).Assembly);
+				}
+				ResourceManager manager = Resources.resourceMan;
+				return manager;
+			}
+		}
+
+		[EditorBrowsable(EditorBrowsableState.Advanced)]
+		internal static CultureInfo Culture
+		{
+			get
+			{
+				CultureInfo culture = Resources.resourceCulture;
+				return culture;
+			}
+			set
+			{
+				Resources.resourceCulture = value;
+			}
+		}
+
+		internal Resources()
+		{
+		}
+	}
+}
