@@ -61,9 +61,9 @@ namespace DorbeVex.Features.Upgrade
 				Log.Error(ex, l.cw(-976456069));
 				result = 1;
 			}
-			// Usage is printed only when a command line was actually parsed; GetCommandLine can
-			// throw again here if the earlier parse failed.
-			bool printUsage = showUsage && Program.GetCommandLine() != null;
+			// Usage follows a command line that could not be parsed; parsing it again here would
+			// only throw again.
+			bool printUsage = showUsage;
 			if (printUsage)
 			{
 				Log.Info(new CommandLineParser<UpgradeCommandLine>().Usage());

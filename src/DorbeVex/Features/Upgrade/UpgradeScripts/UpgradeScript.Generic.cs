@@ -325,6 +325,11 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         }
 
         protected bool IsNewDatabase { get; set; } = false;
+
+        /// <summary>
+        /// Schema of a backup plan's watcher database: the last write time of each watched path.
+        /// </summary>
+        protected const string PluginsWatcherSchema = "CREATE TABLE IF NOT EXISTS filesystem_watcher (path TEXT NOT NULL PRIMARY KEY, lastwritetimeutc DATETIME NOT NULL);";
         #endregion
         #region Utilities
         protected Database NewSqliteDatabase(string _aFileSqlite, string _sqlSchema)

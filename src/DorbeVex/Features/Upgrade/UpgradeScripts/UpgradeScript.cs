@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using VALSAFEN.Client.Core.DB;
 using DorbeVex.Common.Xml;
-using DorbeVex.Features.Upgrade.DB;
+using DorbeVex.Common.DB;
 
 namespace DorbeVex.Features.Upgrade.UpgradeScripts
 {
@@ -70,7 +70,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 				IDatabase database = mdbConfig;
 				if (database == null)
 				{
-					database = (mdbConfig = new Database(new JETDatabaseAdapter(MdbConfigPath))
+					database = (mdbConfig = new Database(new SqliteDatabaseAdapter(MdbConfigPath))
 					{
 						Log = Program.Log
 					});
@@ -87,7 +87,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 				IDatabase database = mdbProtect;
 				if (database == null)
 				{
-					database = (mdbProtect = new Database(new JETDatabaseAdapter(MdbProtectPath))
+					database = (mdbProtect = new Database(new SqliteDatabaseAdapter(MdbProtectPath))
 					{
 						Log = Program.Log
 					});

@@ -156,8 +156,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     // The command is prepared on its own connection, and each table copy runs in
                     // one transaction, committed only after every row is written.
                     command.CommandText = "INSERT INTO TSelection (MachineID, idSelection, Sensi, FullPath, Type, idParent, DateModification, Flags, Label) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         // MachineID is the old string id here, not the new numeric id.
@@ -184,8 +184,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     Program.Log.Debug("\t\tTExclusion");
                     var count = 0;
                     command.CommandText = "INSERT INTO TExclusion (idMachine, MachineID, Pattern, Recursive, FullPath, Enabled) VALUES (?, ?, ?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var row in MdbConfig.ExecuteReader("SELECT * FROM TExclusion WHERE MachineID = ?", _oldMachineID))
@@ -208,8 +208,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     Program.Log.Debug("\t\tTFileType");
                     var count = 0;
                     command.CommandText = "INSERT INTO TFileType (Extension, MachineID, Description, DateModification) VALUES (?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var row in MdbConfig.ExecuteReader("SELECT * FROM TFileType WHERE MachineID = ?", _oldMachineID))
@@ -239,8 +239,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     Program.Log.Debug("\t\tTBackupSet");
                     var count = 0;
                     command.CommandText = "INSERT INTO TBackupSet (MachineID, BackupSetName, Schedule, Active, LastRun, NextRun, Retention, Compression, idMachine) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var row in MdbConfig.ExecuteReader("SELECT * FROM TBackupSet WHERE MachineID = ?", _oldMachineID))
@@ -263,8 +263,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 {
                     Program.Log.Debug("\t\tTSchedule");
                     command.CommandText = "INSERT INTO TSchedule (idMachine, Day, Hour, Minute, Frequency) VALUES (?, ?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         // Schedules are matched on the old numeric idMachine, while backup sets
@@ -294,8 +294,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 {
                     Program.Log.Debug("\t\tTCounting");
                     command.CommandText = "INSERT INTO TCounting (idMachine, lcd_Date, interval, BFile, LFile, BSeL) VALUES (?, ?, ?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var row in MdbConfig.ExecuteReader("SELECT * FROM TCounting WHERE idMachine = ?", _oldIdMachine))
@@ -313,8 +313,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 {
                     Program.Log.Debug("\t\tTDrive");
                     command.CommandText = "INSERT INTO TDrive (idMachine, Label, Description, Type, Status, Filesystem, DriveLeft) VALUES (?, ?, ?, ?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var row in MdbConfig.ExecuteReader("SELECT * FROM TDrive WHERE idMachine = ?", _oldIdMachine))
@@ -332,8 +332,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 {
                     Program.Log.Debug("\t\tTTraffic");
                     command.CommandText = "INSERT INTO TTraffic (idMachine, SentInBytes, ReceivedInBytes) VALUES (?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         // Traffic totals come from the old TMachine row and are inserted as a
@@ -362,8 +362,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     Program.Log.Debug("\t\tTDevice");
                     var count = 0;
                     command.CommandText = "INSERT INTO TDevice (MachineID, DeviceName, DeviceType, BCatalogSnapshot, FCatalogSnapshot, idMachine) VALUES (?, ?, ?, ?, ?, ?)";
-                    command.Prepare();
                     connection.Open();
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var row in MdbConfig.ExecuteReader("SELECT * FROM TDevice WHERE MachineID = ?", _oldMachineID))

@@ -106,9 +106,9 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     // The running count is used only for progress logging, once every 5000 rows.
                     var saved = 0;
                     command.CommandText = "UPDATE [OPERATION] SET [O_DEVICE_UUID] = ?, [O_APP_CAST_ARCH] = ?, [O_SEED_REQUEST_COMPLETED] = ?, [O_STATUS] = ?, [O_TYPE] = ? WHERE [O_ID] = ?";
-                    command.Prepare();
-                      
                     connection.Open();
+                      
+                    command.Prepare();
                     using (var transaction = connection.BeginTransaction())
                     {
                         foreach (var operation in operations)

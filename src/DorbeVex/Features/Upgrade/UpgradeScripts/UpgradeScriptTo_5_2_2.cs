@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using VALSAFEN.Client.Core;
 using VALSAFEN.Client.Core.DB;
 
 namespace DorbeVex.Features.Upgrade.UpgradeScripts
@@ -82,9 +83,9 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 using (var cmd = cnn.CreateCommand())
                 {
                     cmd.CommandText = "INSERT OR REPLACE INTO filesystem_watcher(filehash, path, lastwritetimeutc) VALUES (?, ?, ?)";
-                    cmd.Prepare();
-
                     cnn.Open();
+
+                    cmd.Prepare();
 
                     using (var transaction = cnn.BeginTransaction())
                     {
@@ -146,21 +147,21 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             using (var cmd = cnn.CreateCommand())
             {
                 cmd.CommandText = "INSERT OR REPLACE INTO completed_backups(hash, path) VALUES (?, ?)";
-                cmd.Prepare();
-
                 cnn.Open();
+
+                cmd.Prepare();
 
                 using (var transaction = cnn.BeginTransaction())
                 {
                     foreach (var results in cachePaths)
                     {
-                        var origPath = results[SqliteCachedFileInfo.SqliteTableFields.OrigPath].ToString();
+                        var origPath = results[CompletedBackupSqliteStorage.SqliteTableFields.OrigPath].ToString();
 
                         StorageDb.ExecuteNonQuery(cmd, origPath, origPath);
 
                         var outFile = Path.Combine(
                             CommonApplicationDataFolder,
-                            results[SqliteCachedFileInfo.SqliteTableFields.OrigPath] + "." + "db");
+                            results[CompletedBackupSqliteStorage.SqliteTableFields.OrigPath] + "." + "db");
 
                         Program.Log.Debug("Creating {0}", outFile);
 

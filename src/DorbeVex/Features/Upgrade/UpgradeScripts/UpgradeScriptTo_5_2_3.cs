@@ -1,4 +1,5 @@
 using System;
+using VALSAFEN.Client.Core;
 using VALSAFEN.Client.Core.DB;
 
 namespace DorbeVex.Features.Upgrade.UpgradeScripts
@@ -35,15 +36,15 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 using (var cmd = cnn.CreateCommand())
                 {
                     cmd.CommandText = "INSERT OR REPLACE INTO completed_backups(hash, path) VALUES (?, ?)";
-                    cmd.Prepare();
-
                     cnn.Open();
+
+                    cmd.Prepare();
 
                     using (var transaction = cnn.BeginTransaction())
                     {
                         foreach (var results in cachePaths)
                         {
-                            var origPath = results[SqliteCachedFileInfo.SqliteTableFields.OrigPath].ToString();
+                            var origPath = results[CompletedBackupSqliteStorage.SqliteTableFields.OrigPath].ToString();
 
                             // The path is stored as both hash and path, so with INSERT OR REPLACE
                             // each path leaves a single row.

@@ -63,9 +63,9 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 using (var cmd = cnn.CreateCommand())
                 {
                     cmd.CommandText = "INSERT OR REPLACE INTO filesystem_watcher(path, lastwritetimeutc) VALUES (?, ?)";
-                    cmd.Prepare();
-
                     cnn.Open();
+
+                    cmd.Prepare();
 
                     using (var transaction = cnn.BeginTransaction())
                     {

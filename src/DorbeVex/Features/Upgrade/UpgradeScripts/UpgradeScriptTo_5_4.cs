@@ -114,9 +114,9 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 cmd.CommandText = @"INSERT OR REPLACE INTO misc_plugins(hash, type, value, timest) VALUES (?, ?, ?, ?);";
                 
                 // Prepare to start inserts.
-                cmd.Prepare();
-
                 cnn.Open();
+
+                cmd.Prepare();
 
                 var count = 0;
 
@@ -166,9 +166,9 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             using (var cmd = cnn.CreateCommand())
             {
                 cmd.CommandText = @"INSERT OR REPLACE INTO backup_items(hash, path, timest, options) VALUES (?, ?, ?, ?);";
-                cmd.Prepare();
-
                 cnn.Open();
+
+                cmd.Prepare();
 
                 using (var transaction = cnn.BeginTransaction())
                 {

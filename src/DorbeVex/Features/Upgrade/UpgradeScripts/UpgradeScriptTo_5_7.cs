@@ -94,9 +94,9 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 using (var cmd = cnn.CreateCommand())
                 {
                     cmd.CommandText = "UPDATE filesystem_watcher SET lastwritetimeutc = ? WHERE path = ?";
-                    cmd.Prepare();
-
                     cnn.Open();
+
+                    cmd.Prepare();
 
                     using (var transaction = cnn.BeginTransaction())
                     {

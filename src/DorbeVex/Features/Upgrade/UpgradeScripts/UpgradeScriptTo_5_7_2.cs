@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using VALSAFEN.Client.Core.DB;
 using DorbeVex.Common.DB;
+using VALSAFEN.SharedEverywhere;
 
 namespace DorbeVex.Features.Upgrade.UpgradeScripts
 {
@@ -146,7 +147,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     string password = row.As<string>("Password");
                     // The stored password is decrypted before use; a decryption failure lands in
                     // the catch below.
-                    NetworkCredential credential = new NetworkCredential(user, Helper.Decrypt(password, null));
+                    NetworkCredential credential = new NetworkCredential(user, StringEncryption.Decrypt(password, null));
                     NetworkConnection conn = new NetworkConnection(root, credential);
                     conns.Add(conn);
                     Program.Log.Debug("Read network connection from storage db: {0}", conn.Root);
@@ -323,8 +324,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                         // Fixed rows get I=-1, so their path no longer matches later pages.
                         cmd.CommandText =
                             "UPDATE Snapshots SET T=@T, I=-1, II=-1, FNV=-1, FDV=-1 WHERE I=@I AND II=@II AND FNV=@FNV AND FDV=@FDV";
-                        cmd.Prepare();
                         conn.Open();
+                        cmd.Prepare();
                         using (IDbTransaction transaction = conn.BeginTransaction())
                         {
                             foreach (DatabaseRow row in result)
