@@ -120,14 +120,13 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             foreach (var result in results)
             {
                 // Get the Value
-                var idMachine = (int)result["idMachine"];
-                // A NULL BackupRunName makes this cast yield null, which is then passed to
-                // Encrypt.
-                var backupRunName = (string)result["BackupRunName"];
+                var idMachine = result.As<int>("idMachine");
+                // A NULL BackupRunName stays NULL; Encrypt would throw on it.
+                var backupRunName = result.As<string>("BackupRunName");
 
                 // Update the row
                 MdbConfig.ExecuteNonQuery("UPDATE TRunAtStartBackup SET BackupRunName=? WHERE idMachine=?",
-                    StringEncryption.Encrypt(backupRunName,null), idMachine);
+                    backupRunName == null ? null : StringEncryption.Encrypt(backupRunName,null), idMachine);
             }
 
             // Debug information

@@ -37,7 +37,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         protected override void RunImpl()
         {
             // test if we have to upgrade this column
-            if (!MdbConfig.ColumnExists("TCounting", "'BSeL'"))
+            if (!MdbConfig.ColumnExists("TCounting", "BSeL"))
                 MdbConfig.ExecuteNonQuery(CreateFieldBSeL());
         }
         #endregion
