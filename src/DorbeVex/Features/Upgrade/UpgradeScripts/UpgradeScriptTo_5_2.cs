@@ -84,7 +84,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 
                 // The columns are added only when neither one already exists; if either is
                 // present, the method returns early.
-                var canRun = hasAppCastColumn || hasSeedingRequestCompleted;
+                var canRun = !hasAppCastColumn && !hasSeedingRequestCompleted;
 
                 if (!canRun)
                 {
@@ -97,6 +97,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             this.StorageDb.ExecuteNonQuery("ALTER TABLE [OPERATION] ADD COLUMN [O_APP_CAST_ARCH] INTEGER DEFAULT 0");
             Program.Log.Debug("Adding new column to OPERATION - O_SEED_REQUEST_COMPLETED");
             this.StorageDb.ExecuteNonQuery("ALTER TABLE [OPERATION] ADD COLUMN [O_SEED_REQUEST_COMPLETED] INTEGER DEFAULT 0");
+            operations = StorageDb.ExecuteQuery("SELECT * FROM OPERATION");
 
             using (var connection = this.StorageDb.NewConnection())
             {
@@ -113,8 +114,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     {
                         foreach (var operation in operations)
                         {
-                            // Writes back the values read before the ALTER, which had no AppCast
-                            // columns at that point.
+                            // Writes back the values read again after the ALTER, with the AppCast
+                            // columns at their defaults.
                             this.StorageDb.ExecuteNonQuery(command, operation["O_DEVICE_UUID"], operation["O_APP_CAST_ARCH"], operation["O_SEED_REQUEST_COMPLETED"], operation["O_STATUS"], operation["O_TYPE"], operation["O_ID"]);
                             
                             bool isAtNextChunk;

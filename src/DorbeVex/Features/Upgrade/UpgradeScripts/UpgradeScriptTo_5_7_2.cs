@@ -320,7 +320,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 {
                     using (IDbCommand cmd = conn.CreateCommand())
                     {
-                        // The WHERE clause names four parameters, but only two are added below.
+                        // Every named parameter is bound from the row below.
                         // Fixed rows get I=-1, so their path no longer matches later pages.
                         cmd.CommandText =
                             "UPDATE Snapshots SET T=@T, I=-1, II=-1, FNV=-1, FDV=-1 WHERE I=@I AND II=@II AND FNV=@FNV AND FDV=@FDV";
@@ -362,10 +362,13 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                                         {
                                             // This is one we want to fix, offset of less than 48 hours to handle daylight savings offsets
                                             cmd.Parameters.Clear();
-                                            SQLiteParameter sqlT = new SQLiteParameter {Value = lastWriteTimeUtc};
-                                            SQLiteParameter sqlI = new SQLiteParameter {Value = currentFile};
+                                            SQLiteParameter sqlT = new SQLiteParameter("@T", lastWriteTimeUtc);
+                                            SQLiteParameter sqlI = new SQLiteParameter("@I", currentFile);
                                             cmd.Parameters.Add(sqlT);
                                             cmd.Parameters.Add(sqlI);
+                                            cmd.Parameters.Add(new SQLiteParameter("@II", row["II"]));
+                                            cmd.Parameters.Add(new SQLiteParameter("@FNV", row["FNV"]));
+                                            cmd.Parameters.Add(new SQLiteParameter("@FDV", row["FDV"]));
                                             cmd.ExecuteNonQuery();
                                             timeOffsetCount++;
                                         }

@@ -208,11 +208,10 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             Dictionary<long, string> folders = new Dictionary<long, string>();
             foreach (KeyValuePair<string, long> pair in profiles)
             {
-                // This path is plain concatenation, so the folder string must already end in a
-                // separator, for example C:\Data\ plus profile plus settings.db.
-                string sqliteFile = string.Format(
-                    "{0}{1}settings.db",
-                        CommonApplicationDataFolder, pair.Key);
+                // The profile's settings file in the data folder, for example
+                // C:\Data\ plus profile plus settings.db.
+                string sqliteFile = Path.Combine(CommonApplicationDataFolder, string.Format(
+                    "{0}settings.db", pair.Key));
                 if (File.Exists(sqliteFile))
                 {
                     XmlDocument doc = new XmlDocument();
