@@ -161,9 +161,9 @@ CREATE TABLE [IMAGE_BACKUP] (
             const BackupOption imagestreamOption = BackupOption.IsImagestream;
             // GROUP BY O_POLICY_UUID yields one row per policy, so each policy gets at most one
             // imagestream entry.
-            var imagestreamOperations = StorageDb.ExecuteQuery(
-                "SELECT O_PID, O_DEVICE_UUID, O_POLICY_UUID FROM OPERATION WHERE (O_OPTIONS & ?) = ? GROUP BY O_POLICY_UUID;",
-                imagestreamOption, imagestreamOption);
+            // Read through the step's own transaction, which holds the rebuilt OPERATION.
+            command.CommandText = "SELECT O_PID, O_DEVICE_UUID, O_POLICY_UUID FROM OPERATION WHERE (O_OPTIONS & ?) = ? GROUP BY O_POLICY_UUID;";
+            var imagestreamOperations = StorageDb.ExecuteQuery(command, imagestreamOption, imagestreamOption);
 
             // INSERT OR IGNORE skips rows that would break a uniqueness constraint instead of
             // failing the transaction.

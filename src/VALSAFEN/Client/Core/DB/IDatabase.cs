@@ -14,6 +14,7 @@ namespace VALSAFEN.Client.Core.DB
 		int ExecuteNonQuery( [NotNull] string[] batchSql );
 		int ExecuteNonQuery( [NotNull] string sql, params object[] parameters );
 		IReadOnlyCollection<DatabaseRow> ExecuteQuery( [NotNull] string sql, params object[] parameters );
+		IReadOnlyCollection<DatabaseRow> ExecuteQuery( IDbCommand cmd, params object[] parameters );
 		IEnumerable<DatabaseRow> ExecuteReader( [NotNull] string sql, params object[] parameters );
 		T ExecuteScalar<T>( [NotNull] string sql, params object[] parameters );
 		T GetRowID<T>( [NotNull] string table );
