@@ -18,6 +18,30 @@ namespace Upgrade.Tests
 			}
 		}
 
+		[Fact]
+		public void UpgradesAnInstallationFrom510To73()
+		{
+			using (var inst = new Installation("5.10"))
+			{
+				Installation.Sql(inst.StorageDb, @"
+CREATE TABLE DEVICE (C_ID INTEGER PRIMARY KEY, C_UUID TEXT); INSERT INTO DEVICE VALUES (1, 'd1'), (2, 'd2');
+CREATE TABLE BACKUP_POLICY (P_ID INTEGER PRIMARY KEY, P_POLICY_UUID TEXT, P_DATABASE_VERIFY_EMAIL_ADDRESSES TEXT); INSERT INTO BACKUP_POLICY VALUES (1, 'pa', 'a@x.org'), (2, 'pb', NULL);
+CREATE TABLE OPERATION (O_ID INTEGER PRIMARY KEY, O_STATUS INTEGER, O_BYTES_TRANSFERRED INTEGER, O_DURATION INTEGER); INSERT INTO OPERATION VALUES (1, 1, 3000, 1500), (2, 4, 1, 1);
+CREATE TABLE OPERATION_BUNDLE (OB_ID INTEGER PRIMARY KEY);
+CREATE TABLE Profiles (Profile TEXT); INSERT INTO Profiles VALUES ('p1'), ('p2');
+CREATE TABLE Computer (Id INTEGER PRIMARY KEY, Hostname TEXT, ProxyName TEXT, ProxyUsername TEXT); CREATE TABLE Subscription (Id INTEGER PRIMARY KEY, Password TEXT);
+CREATE TABLE Account (Id INTEGER PRIMARY KEY, ProxyPassword TEXT); CREATE TABLE Scheduler (Guid TEXT, TargetType INTEGER);
+CREATE TABLE SetHostGuid (Hostname TEXT, HostGuid TEXT);");
+
+				int code = inst.Run($"/AppDir:{inst.AppDir} /Version:5.10 /ProductName:{inst.Product}", out string output);
+
+				Assert.True(code == 0, output + inst.LogText);
+				Assert.Equal("7.3", Installation.Scalar(inst.StorageDb, "SELECT Version FROM TVersion"));
+				Assert.Equal(2000L, Installation.Scalar(inst.StorageDb, "SELECT O_OPERATION_RATE FROM OPERATION WHERE O_ID = 1"));
+				Assert.Equal(System.Environment.MachineName, Installation.Scalar(inst.StorageDb, "SELECT MachineId FROM Profiles LIMIT 1"));
+			}
+		}
+
 		[Theory]
 		[InlineData("/Version:7.2 /ProductName:P")]
 		[InlineData("/AppDir:/x /Version:7.2 /ProductName:P /Colour:red")]
@@ -32,6 +56,24 @@ namespace Upgrade.Tests
 				Assert.Contains(" WARN ", inst.LogText);
 				Assert.DoesNotContain("Unhandled", output);
 				Assert.DoesNotContain("FATAL", inst.LogText);
+			}
+		}
+
+		[Fact]
+		public void TheFileLogWritesOneLineAnEntryAtOrAboveItsLevelAndNeverThrows()
+		{
+			using (var inst = new Installation())
+			{
+				var log = new VALSAFEN.SharedContext.Logging.FileLogger(inst.TempDir, "log", VALSAFEN.SharedContext.Logging.LogLevel.Warn);
+				log.Info("hidden {0}", 1);
+				log.Warn("copied {Old} to {New}", "a", "b", "extra");
+				log.Error(new System.Exception("boom"), "brace {0} and {1}", "x");
+				new VALSAFEN.SharedContext.Logging.FileLogger(Path.Combine(inst.Root, "missing"), "log", VALSAFEN.SharedContext.Logging.LogLevel.Debug).Error("no folder");
+
+				string[] lines = File.ReadAllLines(Path.Combine(inst.TempDir, "log"));
+				Assert.Equal(2, lines.Length);
+				Assert.EndsWith(" WARN copied a to b", lines[0]);
+				Assert.Contains(" ERROR brace x and {1} | System.Exception: boom", lines[1]);
 			}
 		}
 

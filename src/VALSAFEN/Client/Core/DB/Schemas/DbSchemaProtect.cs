@@ -112,7 +112,7 @@ CREATE TABLE IF NOT EXISTS `{protectedFilesTableName}` (
 
                         // The default folder table name is kept, so only the folder table and a
                         // fresh file table are created here.
-                        cmd.CommandText = NewProtectedTablesSql(protectedFilesTableName: "_ProtectedFiles");
+                        cmd.CommandText = NewProtectedTablesSql();
                         cmd.ExecuteNonQuery();
                     }
 
