@@ -188,12 +188,14 @@ CREATE TABLE TDevice (MachineID, DeviceName, DeviceType, BCatalogSnapshot, FCata
 			}
 		}
 
-		[Fact]
-		public void AStorageStepMovesTheOldProductsFilesIntoTheCurrentDataFolder()
+		[Theory]
+		[InlineData(null, null, "7.2")]
+		[InlineData("LANBackup", "LCD", "6.4.5")]
+		public void AStorageStepMovesTheOldProductsFilesIntoTheCurrentDataFolder(string product, string oldName, string version)
 		{
-			using (var inst = new Installation("7.2"))
+			using (var inst = new Installation("7.2", product))
 			{
-				string oldProduct = inst.Product + "Old";
+				string oldProduct = oldName ?? inst.Product + "Old";
 				string oldDir = DataDirOf(oldProduct);
 				Directory.CreateDirectory(oldDir);
 				try
@@ -202,7 +204,8 @@ CREATE TABLE TDevice (MachineID, DeviceName, DeviceType, BCatalogSnapshot, FCata
 					File.WriteAllText(Path.Combine(oldDir, "b.txt"), "old b");
 					File.WriteAllText(Path.Combine(inst.DataDir, "b.txt"), "current b");
 
-					new UpgradeScriptTo_7_3(inst.CommandLine("7.2", oldProduct)).Run();
+					// From LANBackup 6.4.5 the old files are under LCD, whatever name the installer gives.
+					new UpgradeScriptTo_7_3(inst.CommandLine(version, oldName == null ? oldProduct : "Other")).Run();
 
 					Assert.Equal("old a", File.ReadAllText(Path.Combine(inst.DataDir, "a.txt")));
 					Assert.Equal("old b", File.ReadAllText(Path.Combine(inst.DataDir, "b.txt")));

@@ -13,11 +13,12 @@ namespace Upgrade.Tests
 	/// </summary>
 	sealed class Installation : IDisposable
 	{
-		public readonly string Product = "UpgTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
+		public readonly string Product;
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "upgtest-" + Guid.NewGuid().ToString("N"));
 
-		public Installation(string storageVersion = null)
+		public Installation(string storageVersion = null, string product = null)
 		{
+			Product = product ?? "UpgTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
 			Directory.CreateDirectory(AppDir);
 			Directory.CreateDirectory(TempDir);
 			Directory.CreateDirectory(DataDir);

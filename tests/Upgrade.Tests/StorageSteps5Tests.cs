@@ -148,8 +148,8 @@ CREATE TABLE CleanupQueue (x); INSERT INTO CleanupQueue VALUES (1);", product);
 					File.WriteAllText(f, f);
 				DateTime[] times = files.Select(f => File.GetLastWriteTimeUtc(f)).ToArray();
 				string ours = SettingsDb(inst, "settings_v2.db", "SurveyorClient");
-				Sql(ours, "INSERT INTO Snapshots VALUES (1, ?, 7, 8, 9, ?, 5, 5, 5, 0), (2, ?, 7, 8, 9, ?, 5, 5, 5, 0), (3, ?, 7, 8, 9, ?, 5, 5, 5, 0)",
-					files[0], times[0].AddHours(2), files[1], times[1].AddMinutes(7), files[2], times[2]);
+				Sql(ours, "INSERT INTO Snapshots VALUES (1, ?, 7, 8, 9, ?, 5, 5, 5, 0), (2, ?, 7, 8, 9, ?, 5, 5, 5, 0), (3, ?, 7, 8, 9, ?, 5, 5, 5, 0), (4, '\\\\srv\\share\\f', 7, 8, 9, ?, 5, 5, 5, 0)",
+					files[0], times[0].AddHours(2), files[1], times[1].AddMinutes(7), files[2], times[2], times[2]);
 				string other = SettingsDb(inst, "settings_v1.db", "Other");
 
 				new UpgradeScriptTo_5_7_2(inst.CommandLine("5.7")).Run();
@@ -159,6 +159,7 @@ CREATE TABLE CleanupQueue (x); INSERT INTO CleanupQueue VALUES (1);", product);
 				Assert.Equal(new object[] { "-1", -1L, times[0], 0L, -1L }, rows[0].Select(v => v is string s && s != "-1" ? (object)DateTime.Parse(s, null, System.Globalization.DateTimeStyles.AdjustToUniversal) : v));
 				Assert.Equal(files[1], rows[1][0]);
 				Assert.Equal(files[2], rows[2][0]);
+				Assert.Equal("\\\\srv\\share\\f", rows[3][0]);
 				Assert.Equal("0 0 0", Joined(ours, "SELECT (SELECT COUNT(*) FROM FilesInSnapshot), (SELECT COUNT(*) FROM MaxSizeCacheRecord), (SELECT COUNT(*) FROM CleanupQueue)"));
 				Assert.Equal("1 1 1", Joined(other, "SELECT (SELECT COUNT(*) FROM FilesInSnapshot), (SELECT COUNT(*) FROM MaxSizeCacheRecord), (SELECT COUNT(*) FROM CleanupQueue)"));
 			}

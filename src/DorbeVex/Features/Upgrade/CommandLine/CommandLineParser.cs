@@ -51,30 +51,26 @@ namespace DorbeVex.Features.Upgrade.CommandLine
 		{
 			var current = new StringBuilder();
 			bool quoted = false;
-			bool any = false;
 			foreach (char c in arguments)
 			{
 				if (c == '"')
 				{
 					quoted = !quoted;
-					any = true;
 				}
 				else if (char.IsWhiteSpace(c) && !quoted)
 				{
 					if (current.Length > 0)
 						yield return current.ToString();
 					current.Clear();
-					any = false;
 				}
 				else
 				{
 					current.Append(c);
-					any = true;
 				}
 			}
 			if (quoted)
 				throw new CommandLineException("Unbalanced quotes in the command line");
-			if (any && current.Length > 0)
+			if (current.Length > 0)
 				yield return current.ToString();
 		}
 
