@@ -69,8 +69,8 @@ INSERT INTO TSelection VALUES ('M-A', 1, 0, 'C:\docs', 1, 0, 'd1', 0, 'Docs'), (
 				Assert.Equal(0L, Scalar(inst.ConfigDb, "SELECT COUNT(*) FROM TObjectDownloadedFile"));
 				Assert.Equal(0L, Scalar(inst.ConfigDb, "SELECT COUNT(*) FROM TCountingAll"));
 				Assert.Equal(3L, Scalar(inst.ConfigDb, "SELECT COUNT(*) FROM OldMergetTDevice"));
-				Assert.Equal("OldMergeTCatalog,OldMergeTFile,version", string.Join(",", Rows(inst.ConfigDb,
-					"SELECT name FROM sqlite_master WHERE name IN ('OldMergeTCatalog', 'OldMergeTFile', 'version', 'RightsTable', 'viewDrives', 'TDevice') ORDER BY name").Select(r => r[0])));
+				Assert.Equal("OldMergeTCatalog,OldMergeTFile,version", Joined(inst.ConfigDb,
+					"SELECT name FROM sqlite_master WHERE name IN ('OldMergeTCatalog', 'OldMergeTFile', 'version', 'RightsTable', 'viewDrives', 'TDevice') ORDER BY name"));
 				Assert.Equal(0L, Scalar(inst.ProtectDb, "SELECT COUNT(*) FROM sqlite_master WHERE name IN ('viewTVersion', 'TVersion')"));
 			}
 		}
@@ -175,15 +175,15 @@ CREATE TABLE TDevice (MachineID, DeviceName, DeviceType, BCatalogSnapshot, FCata
 
 				Assert.Equal(new object[] { "alpha", "run a", "first", 30L, 8L }, Rows(inst.StorageDb, "SELECT MachineName, BackupRunName, MachineDescription, RetentionInDays, NumberOfSlicesRAM FROM TMachine ORDER BY idMachine")[0]);
 				Assert.Equal(2L, Scalar(inst.StorageDb, "SELECT COUNT(*) FROM TMachine"));
-				Assert.Equal("Docs,Unknown,Unknown", string.Join(",", Rows(inst.StorageDb, "SELECT Label FROM TSelection ORDER BY idSelection").Select(r => r[0])));
+				Assert.Equal("Docs,Unknown,Unknown", Joined(inst.StorageDb, "SELECT Label FROM TSelection ORDER BY idSelection"));
 				Assert.Equal(new object[] { "M-B", "*.bak", "D:\\b" }, Rows(inst.StorageDb, "SELECT MachineID, Pattern, FullPath FROM TExclusion WHERE MachineID = 'M-B'")[0]);
 				Assert.Equal(new object[] { ".xls", "Excel" }, Rows(inst.StorageDb, "SELECT Extension, Description FROM TFileType WHERE MachineID = 'M-B'")[0]);
 				Assert.Equal(new object[] { "photos", "weekly", 9L }, Rows(inst.StorageDb, "SELECT BackupSetName, Schedule, Retention FROM TBackupSet WHERE MachineID = 'M-B'")[0]);
-				Assert.Equal("1 2 3 4,5 6 7 8", string.Join(",", Rows(inst.StorageDb, "SELECT Day || ' ' || Hour || ' ' || Minute || ' ' || Frequency FROM TSchedule ORDER BY Day").Select(r => r[0])));
-				Assert.Equal("10 3,20 3", string.Join(",", Rows(inst.StorageDb, "SELECT BFile || ' ' || BSeL FROM TCounting ORDER BY BFile").Select(r => r[0])));
-				Assert.Equal("sys,data", string.Join(",", Rows(inst.StorageDb, "SELECT Description FROM TDrive ORDER BY rowid").Select(r => r[0])));
-				Assert.Equal("100 200,300 400", string.Join(",", Rows(inst.StorageDb, "SELECT SentInBytes || ' ' || ReceivedInBytes FROM TTraffic ORDER BY rowid").Select(r => r[0])));
-				Assert.Equal("disk a,disk b,disk c", string.Join(",", Rows(inst.StorageDb, "SELECT DeviceName FROM TDevice ORDER BY rowid").Select(r => r[0])));
+				Assert.Equal("1 2 3 4,5 6 7 8", Joined(inst.StorageDb, "SELECT Day, Hour, Minute, Frequency FROM TSchedule ORDER BY Day"));
+				Assert.Equal("10 3,20 3", Joined(inst.StorageDb, "SELECT BFile, BSeL FROM TCounting ORDER BY BFile"));
+				Assert.Equal("sys,data", Joined(inst.StorageDb, "SELECT Description FROM TDrive ORDER BY rowid"));
+				Assert.Equal("100 200,300 400", Joined(inst.StorageDb, "SELECT SentInBytes, ReceivedInBytes FROM TTraffic ORDER BY rowid"));
+				Assert.Equal("disk a,disk b,disk c", Joined(inst.StorageDb, "SELECT DeviceName FROM TDevice ORDER BY rowid"));
 				Assert.Equal("5.1", Scalar(inst.StorageDb, "SELECT Version FROM TVersion"));
 			}
 		}

@@ -76,6 +76,9 @@ namespace Upgrade.Tests
 
 		public static object Scalar(string db, string sql) => Rows(db, sql).FirstOrDefault()?[0];
 
+		/// <summary>The rows of a query as text: values joined by spaces, rows by commas, NULL for null.</summary>
+		public static string Joined(string db, string sql) => string.Join(",", Rows(db, sql).Select(r => string.Join(" ", r.Select(v => v ?? "NULL"))));
+
 		/// <summary>
 		/// Runs the built Upgrade.exe under mono as an installer would, with TMPDIR at this
 		/// installation's temp folder; returns the exit code and what it printed.

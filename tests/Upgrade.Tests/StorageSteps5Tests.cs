@@ -14,8 +14,6 @@ namespace Upgrade.Tests
 	[Collection("LocalTime")]
 	public class StorageSteps5Tests
 	{
-		static string Joined(string db, string sql) => string.Join(",", Rows(db, sql).Select(r => string.Join(" ", r.Select(v => v ?? "NULL"))));
-
 		[Fact]
 		public void Steps52To524()
 		{

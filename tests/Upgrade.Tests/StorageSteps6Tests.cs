@@ -18,8 +18,6 @@ namespace Upgrade.Tests
 	[Collection("LocalTime")]
 	public class StorageSteps6Tests
 	{
-		static string Joined(string db, string sql) => string.Join(",", Rows(db, sql).Select(r => string.Join(" ", r.Select(v => v ?? "NULL"))));
-
 		const string Storage59 = @"
 CREATE TABLE DEVICE (C_ID INTEGER PRIMARY KEY, C_UUID TEXT);
 INSERT INTO DEVICE VALUES (1, 'd1'), (2, 'd2');
