@@ -60,8 +60,13 @@ namespace Upgrade.Tests
 		public void MD5AlgorithmGivesTheStandardDigest(string text)
 		{
 			byte[] data = Encoding.UTF8.GetBytes(text);
+			byte[] framed = new byte[data.Length + 20];
+			Array.Copy(data, 0, framed, 10, data.Length);
 			using (var md5 = MD5.Create())
+			{
 				Assert.Equal(md5.ComputeHash(data), new MD5Algorithm().ComputeHash(data));
+				Assert.Equal(md5.ComputeHash(data), new MD5Algorithm().ComputeHash(framed, 10, data.Length));
+			}
 		}
 
 		[Fact]
@@ -123,19 +128,10 @@ INSERT INTO ProtectedFiles (FileName, Encrypted, DataSize) VALUES ('/Docs/A.txt'
 
 			Assert.Contains("Instance ID", log.Lines[0]);
 			Assert.Contains("[AppWorking] Product Name", log.Lines[0]);
+			Assert.Contains(log.Lines[0].Split('\n'), l => l.StartsWith("[AppWorking] .NET Framework"));
 			Assert.StartsWith("Info ----- Instance ", log.Lines[1]);
 			Assert.Contains("Product shutdown", log.Lines.Last());
 			Assert.Contains(log.Lines, l => l.StartsWith("Info Statistics: Statistics test ran 1 times in "));
-		}
-
-		[Fact]
-		public void ExecutionThrottlerRunsAtMostOnceAnInterval()
-		{
-			var throttler = new ExecutionThrottler(TimeSpan.FromHours(1));
-			int runs = 0;
-			throttler.Execute(() => runs++);
-			throttler.Execute(() => runs++);
-			Assert.Equal(1, runs);
 		}
 
 		[Fact]

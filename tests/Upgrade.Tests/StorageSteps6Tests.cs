@@ -72,7 +72,7 @@ CREATE TABLE OPERATION_BUNDLE (OB_ID INTEGER PRIMARY KEY);";
 			using (var inst = new Installation("5.10"))
 			{
 				Sql(inst.StorageDb, Storage510);
-				File.WriteAllText(Path.Combine(inst.DataDir, "d1.json"), "{\"FolderLocalBackup\": \"C:\\\\ProgramData\\\\DorbeVex\\\\local\", \"FolderRecovery\": \"D:\\\\mine\", \"FolderTemp\": \"c:\\\\dorbevex\\\\tmp\"}");
+				File.WriteAllText(Path.Combine(inst.DataDir, "d1.json"), "{\"Language\": \"fr-FR\", \"FolderLocalBackup\": \"C:\\\\ProgramData\\\\DorbeVex\\\\local\", \"FolderRecovery\": \"D:\\\\mine\", \"FolderTemp\": \"c:\\\\dorbevex\\\\tmp\"}");
 				File.WriteAllText(Path.Combine(inst.DataDir, "d2.json"), "{\"FolderTemp\": \"E:\\\\tmp\"}");
 
 				foreach (var step in new UpgradeScript[] { new UpgradeScriptTo_5_11(inst.CommandLine("5.10")), new UpgradeScriptTo_5_13(inst.CommandLine("5.10")),
@@ -86,8 +86,15 @@ CREATE TABLE OPERATION_BUNDLE (OB_ID INTEGER PRIMARY KEY);";
 				Assert.Equal("2000,500,0", Joined(inst.StorageDb, "SELECT O_OPERATION_RATE FROM OPERATION ORDER BY O_ID"));
 				Assert.Equal(0L, Scalar(inst.StorageDb, "SELECT COUNT(OB_OPERATION_RATE) FROM OPERATION_BUNDLE"));
 				var d1 = JObject.Parse(File.ReadAllText(Path.Combine(inst.DataDir, "d1.json")));
-				Assert.Equal(new[] { "", "D:\\mine", "" }, new[] { "FolderLocalBackup", "FolderRecovery", "FolderTemp" }.Select(k => (string)d1[k]));
+				Assert.Equal(new[] { "fr-FR", "", "D:\\mine", "" }, new[] { "Language", "FolderLocalBackup", "FolderRecovery", "FolderTemp" }.Select(k => (string)d1[k]));
 				Assert.Equal("{\"FolderTemp\": \"E:\\\\tmp\"}", File.ReadAllText(Path.Combine(inst.DataDir, "d2.json")));
+
+				Sql(inst.StorageDb, @"UPDATE TVersion SET Version = '5.14'; UPDATE BACKUP_POLICY SET P_ENABLE_STORAGE_CAPACITY_EVENT_RULE = 1, P_SHOW_PRESERVE_HOST_EVENT_RULE = 1;
+CREATE TABLE Profiles (Profile TEXT); CREATE TABLE Computer (Id INTEGER PRIMARY KEY, Hostname TEXT, ProxyName TEXT, ProxyUsername TEXT); CREATE TABLE Subscription (Id INTEGER PRIMARY KEY, Password TEXT);
+CREATE TABLE Account (Id INTEGER PRIMARY KEY, ProxyPassword TEXT); CREATE TABLE Scheduler (Guid TEXT, TargetType INTEGER); CREATE TABLE SetHostGuid (Hostname TEXT, HostGuid TEXT);");
+				int code = inst.Run($"/AppDir:{inst.AppDir} /Version:5.14 /ProductName:{inst.Product}", out string output);
+				Assert.True(code == 0, output + inst.LogText);
+				Assert.Equal("1 1,1 1", Joined(inst.StorageDb, "SELECT P_ENABLE_STORAGE_CAPACITY_EVENT_RULE, P_SHOW_PRESERVE_HOST_EVENT_RULE FROM BACKUP_POLICY"));
 			}
 		}
 

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using VALSAFEN.SharedContext.Logging;
 
 namespace DorbeVex.Common
@@ -28,6 +30,12 @@ namespace DorbeVex.Common
 		public string FolderRecovery { get; set; }
 
 		public string FolderTemp { get; set; }
+
+		/// <summary>
+		/// The file's other settings, which this class does not model; Save writes them back.
+		/// </summary>
+		[JsonExtensionData]
+		private IDictionary<string, JToken> OtherSettings { get; set; }
 
 		protected static string GetFileName(string userName)
 		{

@@ -46,15 +46,15 @@ namespace VALSAFEN.Operations
 
             // ReSharper disable LocalizableElement
             text.AppendLine(Tag + @"---------------------------------------");
-            text.AppendFormat(Tag + @"Product Name            : {0}", GetAttribute<AssemblyTitleAttribute>(assembly, a => a.Title));
-            text.AppendFormat(Tag + @".NET Framework          : {0}", GetAttribute<TargetFrameworkAttribute>(assembly, a => a.FrameworkDisplayName));
-            text.AppendFormat(Tag + @"Location                : {0}", assembly.Location);
-            text.AppendFormat(Tag + @"Full Name               : {0}", assembly.FullName);
-            text.AppendFormat(Tag + @"Started                 : {0}", DateTimeOffset.Now);
-            text.AppendFormat(Tag + @"Publish period          : {0}", _publishPeriod);
-            text.AppendFormat(Tag + @"Instance ID             : {0}", _instanceId);
-            text.AppendFormat(Tag + @"Client OS Version       : {0}", Environment.OSVersion.VersionString);
-            text.AppendFormat(Tag + @"Client OS Platform      : {0}", Environment.OSVersion.Platform);
+            text.AppendFormat(Tag + @"Product Name            : {0}", GetAttribute<AssemblyTitleAttribute>(assembly, a => a.Title)).AppendLine();
+            text.AppendFormat(Tag + @".NET Framework          : {0}", GetAttribute<TargetFrameworkAttribute>(assembly, a => a.FrameworkDisplayName)).AppendLine();
+            text.AppendFormat(Tag + @"Location                : {0}", assembly.Location).AppendLine();
+            text.AppendFormat(Tag + @"Full Name               : {0}", assembly.FullName).AppendLine();
+            text.AppendFormat(Tag + @"Started                 : {0}", DateTimeOffset.Now).AppendLine();
+            text.AppendFormat(Tag + @"Publish period          : {0}", _publishPeriod).AppendLine();
+            text.AppendFormat(Tag + @"Instance ID             : {0}", _instanceId).AppendLine();
+            text.AppendFormat(Tag + @"Client OS Version       : {0}", Environment.OSVersion.VersionString).AppendLine();
+            text.AppendFormat(Tag + @"Client OS Platform      : {0}", Environment.OSVersion.Platform).AppendLine();
             text.AppendLine(Tag + @"---------------------------------------");
             // ReSharper restore LocalizableElement
 

@@ -62,7 +62,7 @@ namespace VALSAFEN.SharedEverywhere
 			uint[] chunk = new uint[16];
 			for (int blockCount = 0; blockCount < originalBlocksCount; blockCount++)
 			{
-				PrepareChunkData(source, blockCount * BlockLenghBytes, ref chunk);
+				PrepareChunkData(source, offset + blockCount * BlockLenghBytes, ref chunk);
 				ProcessChunk(ref a, ref b, ref c, ref d, chunk);
 			}
 

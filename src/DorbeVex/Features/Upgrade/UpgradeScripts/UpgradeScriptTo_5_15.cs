@@ -66,9 +66,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         private void UpgradeScriptTo_5_15_AddEventRuleColumn(IDbCommand command)
         {
             command.CommandText = "ALTER TABLE [BACKUP_POLICY] ADD COLUMN [P_" + EventBackupSettingsViewModel.EnableStorageCapacityEventRuleColumnName + "] INTEGER NOT NULL DEFAULT 0";
-            // The check looks for the bare column name, while the statement adds it with a P_
-            // prefix.
-            if (!StorageDb.ColumnExists("BACKUP_POLICY", EventBackupSettingsViewModel.EnableStorageCapacityEventRuleColumnName))
+            if (!StorageDb.ColumnExists("BACKUP_POLICY", "P_" + EventBackupSettingsViewModel.EnableStorageCapacityEventRuleColumnName))
             {
                 Program.Log.Debug(command.CommandText);
                 command.ExecuteNonQuery();
@@ -76,7 +74,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         }
         private void UpgradeScriptTo_5_15_AddShowPreserveHostOption(IDbCommand command)
         {
-            if (!StorageDb.ColumnExists("BACKUP_POLICY", EventBackupSettingsViewModel.ShowPreserveHostEventRuleColumnName))
+            if (!StorageDb.ColumnExists("BACKUP_POLICY", "P_" + EventBackupSettingsViewModel.ShowPreserveHostEventRuleColumnName))
             {
                 command.CommandText = "ALTER TABLE [BACKUP_POLICY] ADD COLUMN [P_" + EventBackupSettingsViewModel.ShowPreserveHostEventRuleColumnName + "] INTEGER NOT NULL DEFAULT 0";
                 Program.Log.Debug(string.Format("Adding [BACKUP_POLICY] column: {0}", command.CommandText));
