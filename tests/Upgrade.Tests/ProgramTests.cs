@@ -23,15 +23,7 @@ namespace Upgrade.Tests
 		{
 			using (var inst = new Installation("5.10"))
 			{
-				Installation.Sql(inst.StorageDb, @"
-CREATE TABLE DEVICE (C_ID INTEGER PRIMARY KEY, C_UUID TEXT); INSERT INTO DEVICE VALUES (1, 'd1'), (2, 'd2');
-CREATE TABLE BACKUP_POLICY (P_ID INTEGER PRIMARY KEY, P_POLICY_UUID TEXT, P_DATABASE_VERIFY_EMAIL_ADDRESSES TEXT); INSERT INTO BACKUP_POLICY VALUES (1, 'pa', 'a@x.org'), (2, 'pb', NULL);
-CREATE TABLE OPERATION (O_ID INTEGER PRIMARY KEY, O_STATUS INTEGER, O_BYTES_TRANSFERRED INTEGER, O_DURATION INTEGER); INSERT INTO OPERATION VALUES (1, 1, 3000, 1500), (2, 4, 1, 1);
-CREATE TABLE OPERATION_BUNDLE (OB_ID INTEGER PRIMARY KEY);
-CREATE TABLE Profiles (Profile TEXT); INSERT INTO Profiles VALUES ('p1'), ('p2');
-CREATE TABLE Computer (Id INTEGER PRIMARY KEY, Hostname TEXT, ProxyName TEXT, ProxyUsername TEXT); CREATE TABLE Subscription (Id INTEGER PRIMARY KEY, Password TEXT);
-CREATE TABLE Account (Id INTEGER PRIMARY KEY, ProxyPassword TEXT); CREATE TABLE Scheduler (Guid TEXT, TargetType INTEGER);
-CREATE TABLE SetHostGuid (Hostname TEXT, HostGuid TEXT);");
+				Installation.Sql(inst.StorageDb, StorageSteps6Tests.Storage510 + StorageSteps6Tests.TablesOf6 + "INSERT INTO Profiles VALUES ('p1'), ('p2');");
 
 				int code = inst.Run($"/AppDir:{inst.AppDir} /Version:5.10 /ProductName:{inst.Product}", out string output);
 

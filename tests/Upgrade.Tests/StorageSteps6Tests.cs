@@ -58,13 +58,18 @@ CREATE TABLE POLICY_IMAGESTREAM (PIS_UUID TEXT UNIQUE, PID_DEVICE_UUID TEXT, PID
 			}
 		}
 
-		const string Storage510 = @"
+		internal const string Storage510 = @"
 CREATE TABLE DEVICE (C_ID INTEGER PRIMARY KEY, C_UUID TEXT); INSERT INTO DEVICE VALUES (1, 'd1'), (2, 'd2');
 CREATE TABLE BACKUP_POLICY (P_ID INTEGER PRIMARY KEY, P_POLICY_UUID TEXT, P_DATABASE_VERIFY_EMAIL_ADDRESSES TEXT);
 INSERT INTO BACKUP_POLICY VALUES (1, 'pa', 'a@x.org'), (2, 'pb', NULL);
 CREATE TABLE OPERATION (O_ID INTEGER PRIMARY KEY, O_STATUS INTEGER, O_BYTES_TRANSFERRED INTEGER, O_DURATION INTEGER);
 INSERT INTO OPERATION VALUES (1, 1, 3000, 1500), (2, 3, 10, 20), (3, 4, 10, 5);
 CREATE TABLE OPERATION_BUNDLE (OB_ID INTEGER PRIMARY KEY);";
+
+		/// <summary>The tables that steps 6.1.1 to 7.3 read, empty.</summary>
+		internal const string TablesOf6 = @"
+CREATE TABLE Profiles (Profile TEXT); CREATE TABLE Computer (Id INTEGER PRIMARY KEY, Hostname TEXT, ProxyName TEXT, ProxyUsername TEXT); CREATE TABLE Subscription (Id INTEGER PRIMARY KEY, Password TEXT);
+CREATE TABLE Account (Id INTEGER PRIMARY KEY, ProxyPassword TEXT); CREATE TABLE Scheduler (Guid TEXT, TargetType INTEGER); CREATE TABLE SetHostGuid (Hostname TEXT, HostGuid TEXT);";
 
 		[Fact]
 		public void Steps511To517()
@@ -89,9 +94,7 @@ CREATE TABLE OPERATION_BUNDLE (OB_ID INTEGER PRIMARY KEY);";
 				Assert.Equal(new[] { "fr-FR", "", "D:\\mine", "" }, new[] { "Language", "FolderLocalBackup", "FolderRecovery", "FolderTemp" }.Select(k => (string)d1[k]));
 				Assert.Equal("{\"FolderTemp\": \"E:\\\\tmp\"}", File.ReadAllText(Path.Combine(inst.DataDir, "d2.json")));
 
-				Sql(inst.StorageDb, @"UPDATE TVersion SET Version = '5.14'; UPDATE BACKUP_POLICY SET P_ENABLE_STORAGE_CAPACITY_EVENT_RULE = 1, P_SHOW_PRESERVE_HOST_EVENT_RULE = 1;
-CREATE TABLE Profiles (Profile TEXT); CREATE TABLE Computer (Id INTEGER PRIMARY KEY, Hostname TEXT, ProxyName TEXT, ProxyUsername TEXT); CREATE TABLE Subscription (Id INTEGER PRIMARY KEY, Password TEXT);
-CREATE TABLE Account (Id INTEGER PRIMARY KEY, ProxyPassword TEXT); CREATE TABLE Scheduler (Guid TEXT, TargetType INTEGER); CREATE TABLE SetHostGuid (Hostname TEXT, HostGuid TEXT);");
+				Sql(inst.StorageDb, "UPDATE TVersion SET Version = '5.14'; UPDATE BACKUP_POLICY SET P_ENABLE_STORAGE_CAPACITY_EVENT_RULE = 1, P_SHOW_PRESERVE_HOST_EVENT_RULE = 1;" + TablesOf6);
 				int code = inst.Run($"/AppDir:{inst.AppDir} /Version:5.14 /ProductName:{inst.Product}", out string output);
 				Assert.True(code == 0, output + inst.LogText);
 				Assert.Equal("1 1,1 1", Joined(inst.StorageDb, "SELECT P_ENABLE_STORAGE_CAPACITY_EVENT_RULE, P_SHOW_PRESERVE_HOST_EVENT_RULE FROM BACKUP_POLICY"));
