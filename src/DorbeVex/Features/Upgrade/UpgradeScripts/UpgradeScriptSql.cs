@@ -1,8 +1,9 @@
 namespace DorbeVex.Features.Upgrade.UpgradeScripts
 {
 	/// <summary>
-	/// SQL of step 5.8: users are copied from the host connections, and every host connection gets
-	/// a partition row for its user (partition name and default flag are parameters).
+	/// SQL of step 5.8: users are copied from the host connections, and each host connection whose
+	/// user name is set gets a partition row for its user (partition name and default flag are
+	/// parameters).
 	/// </summary>
 	internal static class UpgradeScriptFor5_8
 	{
