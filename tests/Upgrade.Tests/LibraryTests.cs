@@ -112,6 +112,16 @@ INSERT INTO ProtectedFiles (FileName, Encrypted, DataSize) VALUES ('/Docs/A.txt'
 		}
 
 		[Fact]
+		public void RowsAndReflectedResultsConvertToNullableAndReferenceTargets()
+		{
+			var row = new DatabaseRow();
+			row.Add("n", 5L);
+			Assert.Equal(5, row.As<int?>("n"));
+			var builder = new StringBuilder("ab");
+			Assert.Same(builder, System.Reflection.ReflectionHelper.InvokeMethod<object>(builder, "Append", "c"));
+		}
+
+		[Fact]
 		public void AppWorkingOperationWritesTheBannerThenTheInstanceLineAndTheShutdownText()
 		{
 			var log = new ListLog();

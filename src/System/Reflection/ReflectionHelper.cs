@@ -86,9 +86,10 @@ namespace System.Reflection {
                 // returned.
                 MethodInfo method = instance.GetType().GetMethod( methodName, rgTypes );
                 if ( method != null ) {
-                    // A null result converts to null for reference types and throws for value
-                    // types.
-                    T result = ( T )Convert.ChangeType( method.Invoke( instance, args ), typeof( T ) );
+                    // A result that already is a T is returned as it is; otherwise a null result
+                    // converts to null for reference types and throws for value types.
+                    object value = method.Invoke( instance, args );
+                    T result = value is T ? ( T )value : ( T )Convert.ChangeType( value, typeof( T ) );
                     return result;
                 }
             }

@@ -127,13 +127,15 @@ namespace VALSAFEN.Operations
         }
 
         /// <summary>
-        /// Only the publish timer is disposed here; the statistics timer is left running.
-        /// Statistics are also reported one last time at shutdown.
+        /// Both timers are disposed here. Statistics are also reported one last time at shutdown.
         /// </summary>
         public override void Dispose()
         {
             if (_publishTimer != null)
                 _publishTimer.Dispose();
+
+            if (_reportStatisticsTimer != null)
+                _reportStatisticsTimer.Dispose();
 
             Message = $@"---------------------------------------
 Product shutdown            : {Tag}

@@ -96,7 +96,8 @@ namespace VALSAFEN.Client.Core.DB
 				if ( t == typeof( DateTime ) )
 					return (T)( object )DateTime.Parse( value.ToString(), CultureInfo.InvariantCulture );
 
-				return (T)Convert.ChangeType( value, t );
+				// A nullable target converts to its underlying type, e.g. a boxed long to int?.
+				return (T)Convert.ChangeType( value, Nullable.GetUnderlyingType( t ) ?? t );
 			}
 			catch ( Exception ex )
 			{
@@ -163,8 +164,8 @@ namespace VALSAFEN.Client.Core.DB
 				return false;
 			}
 
-			// Compares case-insensitively whatever comparer the dictionary was built with.
-			bool found = dic.Keys.Any( f => f.Equals( field, StringComparison.OrdinalIgnoreCase ) );
+			// Uses the dictionary's own comparer, as the indexer does.
+			bool found = dic.ContainsKey( field );
 			return found;
 		}
 	}
