@@ -87,6 +87,9 @@ INSERT INTO TSelection VALUES ('M-A', 1, 0, 'C:\docs', 1, 0, 'd1', 0, 'Docs'), (
 				var names = Rows(inst.ConfigDb, "SELECT BackupRunName FROM TRunAtStartBackup ORDER BY idMachine").Select(r => (string)r[0]).ToArray();
 				Assert.Equal(new[] { "nightly", null, "weekly" }, names.Select(n => n == null ? null : StringEncryption.Decrypt(n)));
 				Assert.NotEqual("nightly", names[0]);
+
+				new UpgradeScriptTo_4_9(inst.CommandLine("4.9")).Run();
+				Assert.Equal(names, Rows(inst.ConfigDb, "SELECT BackupRunName FROM TRunAtStartBackup ORDER BY idMachine").Select(r => (string)r[0]));
 				Assert.Equal(new object[] { "C", "p1" }, Rows(inst.ConfigDb, "SELECT Label, idperimeter FROM viewDrives WHERE idMachine = 1")[0]);
 				Assert.Equal(0L, Scalar(inst.ConfigDb, "SELECT BCatalogSnapshot FROM TDevice LIMIT 1"));
 			}

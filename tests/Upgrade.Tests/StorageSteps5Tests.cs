@@ -30,8 +30,8 @@ INSERT INTO OPERATION VALUES (1, 'dev-1', 1, 2), (2, 'dev-2', 3, 4);
 CREATE TABLE VOLUME (VOLUME_UUID TEXT, V_UUID TEXT); INSERT INTO VOLUME VALUES ('vol-a', 'va'), ('vol-b', 'vb');
 CREATE TABLE BACKUP_POLICY (P_ID INTEGER PRIMARY KEY, P_PRIORITY INTEGER); INSERT INTO BACKUP_POLICY VALUES (1, 0), (2, 1), (3, 2);
 CREATE TABLE VOLUME_TO_FILE_REFERENCE (VTF_ID INTEGER PRIMARY KEY, VTF_VOLUME_UUID TEXT);
-INSERT INTO VOLUME_TO_FILE_REFERENCE VALUES (1, 'vol-a'), (2, 'vol-b'), (3, 'gone');
-CREATE TABLE version (version);
+INSERT INTO VOLUME_TO_FILE_REFERENCE VALUES (1, 'vol-a'), (2, 'vol-b'), (3, 'gone'), (4, 'gone too');
+CREATE TABLE version (version); INSERT INTO version VALUES ('5.1');
 CREATE TABLE file_hashes (id INTEGER PRIMARY KEY, path TEXT, timest DATETIME);
 CREATE TABLE filesystem_watcher (filehash INTEGER, path TEXT PRIMARY KEY, lastwritetimeutc DATETIME);
 CREATE TABLE completed_backups (id INTEGER PRIMARY KEY, hash TEXT UNIQUE, path TEXT, orig_path TEXT);
@@ -47,10 +47,11 @@ INSERT INTO completed_backups VALUES (5, 'h1', 'p1', 'backup1'), (6, 'h2', 'p2',
 				Assert.Equal("NULL", Joined(inst.StorageDb, "SELECT V_AppCastEnabledSince FROM VOLUME LIMIT 1"));
 
 				new UpgradeScriptTo_5_2_1(cmd).Run();
-				Assert.Equal("1 va,2 vb,3 NULL", Joined(inst.StorageDb, "SELECT VTF_ID, VTF_VOLUME_UUID FROM VOLUME_TO_FILE_REFERENCE ORDER BY VTF_ID"));
+				Assert.Equal("1 va,2 vb,3 NULL,4 NULL", Joined(inst.StorageDb, "SELECT VTF_ID, VTF_VOLUME_UUID FROM VOLUME_TO_FILE_REFERENCE ORDER BY VTF_ID"));
 
 				new UpgradeScriptTo_5_2_2(cmd).Run();
 				Assert.False(File.Exists(Path.Combine(inst.DataDir, "plugins_messages.dat")));
+				Assert.Equal("5.2.2", Scalar(inst.StorageDb, "SELECT version FROM version"));
 				var watched = Rows(inst.StorageDb, "SELECT filehash, path FROM filesystem_watcher WHERE path NOT LIKE 'w%'");
 				Assert.Equal(file, Assert.Single(watched)[1]);
 				Assert.Equal((long)new BuzHash32().Hash(Encoding.UTF8.GetBytes(file.ToLowerInvariant())), watched[0][0]);

@@ -121,7 +121,7 @@ namespace DorbeVex.Common
 						SoapFormatter formatter = new SoapFormatter();
 						formatter.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
 						formatter.Binder = (System.Runtime.Serialization.SerializationBinder)new CustomSerializationBinder();
-						using ( MemoryStream stream = new MemoryStream( ASCIIEncoding.ASCII.GetBytes( txt ) ) )
+						using ( MemoryStream stream = new MemoryStream( Encoding.UTF8.GetBytes( txt ) ) )
 						{
 							return ( formatter.Deserialize( stream ) as Config4_8 );
 						}
@@ -164,7 +164,12 @@ namespace DorbeVex.Common
 			            return typeof(Config4_8);
 			    }
 
-			    return Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
+			    // Besides the config itself, a config file holds only its list of logins.
+			    Type type = Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
+			    if (type == typeof(StringCollection) || type == typeof(System.Collections.ArrayList))
+			        return type;
+
+			    throw new System.Runtime.Serialization.SerializationException(String.Format("Unexpected type {0} in a config file", typeName));
 			}
 		}
 	}

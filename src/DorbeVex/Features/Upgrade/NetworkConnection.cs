@@ -43,7 +43,7 @@ namespace DorbeVex.Features.Upgrade
 		private static extern int WNetCancelConnection2(string name, int flags, bool force);
 
 		[DllImport("NetApi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-		public static extern uint NetUseAdd(string serverName, uint level, USE_INFO_2 buffer, out uint parmError);
+		public static extern uint NetUseAdd(string serverName, uint level, ref USE_INFO_2 buffer, out uint parmError);
 
 		/// <summary>
 		/// An empty share name is rejected at once because every other member uses it as a path; a
@@ -139,6 +139,7 @@ namespace DorbeVex.Features.Upgrade
 				return;
 			}
 			NetworkConnection.WNetCancelConnection2(networkName, 0, true);
+			connected = false;
 		}
 
 		public bool IsOpened

@@ -67,7 +67,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         {
             if (!CanRun())
             {
-                Program.Log.Info("We cannot upgrade from {PreviousProductName} to v{Version}", Version);
+                Program.Log.Info("We cannot upgrade from {PreviousProductName} to v{Version}", PreviousProductName, Version);
                 return;
             }
 

@@ -32,12 +32,12 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		}
 
 		/// <summary>
-		/// A step runs when the installed version is at or below its target, e.g. from 5.2 the step
-		/// for 5.2 runs again but the step for 5.1 does not.
+		/// A step runs when the installed version is below its target, e.g. from 5.2 the step for
+		/// 5.2.1 runs but the step for 5.2 does not.
 		/// </summary>
 		protected virtual bool CanRun()
 		{
-			bool canRun = cmdLine.Version <= Version;
+			bool canRun = cmdLine.Version < Version;
 			return canRun;
 		}
 

@@ -56,9 +56,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                             UpgradeScriptTo_5_10_RemoveColumnCatalogFromRecoverySnapshot(command, policies);
                             Program.Log.Debug("done");
 
-                            // OPERATION is rebuilt twice: this pass copies the older column set,
-                            // and the next pass copies the full set including the options and
-                            // AppCast columns.
+                            // OPERATION is rebuilt twice, and each pass copies the options and
+                            // AppCast columns; this pass also keeps O_PID for the next one.
                             Program.Log.Debug("Updating OPERATION table with cascade delete");
                             UpgradeScriptTo_5_10_AddCascadeToOperation(command, policies);
                             Program.Log.Debug("done");
@@ -280,12 +279,12 @@ VALUES
         }
 
         /// <summary>
-        /// Rebuilding drops the CATALOG column. Only the policy, UUID and snapshot UUID columns are
-        /// copied; times, size and the completed flag return to their defaults.
+        /// Rebuilding drops the CATALOG column; the other columns are copied, with the policy UUID
+        /// for the policy id.
         /// </summary>
         private void UpgradeScriptTo_5_10_RemoveColumnCatalogFromRecoverySnapshot(IDbCommand command, Dictionary<long, string> policyUuids)
         {
-            var records = StorageDb.ExecuteQuery("SELECT SNP_POLICY_PID, SNP_UUID, SNP_SNAPSHOT_UUID FROM RECOVERY_SNAPSHOT;");
+            var records = StorageDb.ExecuteQuery("SELECT SNP_POLICY_PID, SNP_UUID, SNP_SNAPSHOT_UUID, SNP_START_TIME, SNP_END_TIME, SNP_BACKUP_SIZE, SNP_BACKUP_COMPLETED FROM RECOVERY_SNAPSHOT;");
 
             command.CommandText = @"DROP TABLE IF EXISTS [RECOVERY_SNAPSHOT];";
             command.ExecuteNonQuery();
@@ -305,25 +304,29 @@ CREATE TABLE [RECOVERY_SNAPSHOT] (
             command.ExecuteNonQuery();
 
             command.CommandText = @"INSERT INTO [RECOVERY_SNAPSHOT] 
-  (SNP_POLICY_UUID,    SNP_UUID,    SNP_SNAPSHOT_UUID)
+  (SNP_POLICY_UUID,    SNP_UUID,    SNP_SNAPSHOT_UUID, SNP_START_TIME, SNP_END_TIME, SNP_BACKUP_SIZE, SNP_BACKUP_COMPLETED)
 VALUES
-  (?,                  ?,           ?)";
+  (?,                  ?,           ?,                 ?,              ?,            ?,               ?)";
 
             foreach (var record in records)
             {
                 StorageDb.ExecuteNonQuery(command,
                     policyUuids[record.As<long>("SNP_POLICY_PID")],
                     record[("SNP_UUID")],
-                    record[("SNP_SNAPSHOT_UUID")]);
+                    record[("SNP_SNAPSHOT_UUID")],
+                    record[("SNP_START_TIME")],
+                    record[("SNP_END_TIME")],
+                    record[("SNP_BACKUP_SIZE")],
+                    record[("SNP_BACKUP_COMPLETED")]);
             }
         }
 
         /// <summary>
-        /// Copies only the columns that exist before 5.10; the added columns take their defaults.
+        /// Copies every column, including O_PID, which the second rebuild looks up.
         /// </summary>
         private void UpgradeScriptTo_5_10_AddCascadeToOperation(IDbCommand command, Dictionary<long, string> policyUuids)
         {
-            var records = StorageDb.ExecuteQuery("SELECT O_PID, O_DEVICE_UUID, O_SCHEDULE_UUID, O_TYPE, O_STATUS, O_MESSAGE, O_SET_UUID, O_OPERATION_UUID, O_BACKUP_UUID, O_STARTED, O_UPDATED, O_FINISHED, O_DURATION, O_SCHEDULE_TIME, O_BYTES_TRANSFERRED FROM OPERATION;");
+            var records = StorageDb.ExecuteQuery("SELECT O_PID, O_DEVICE_UUID, O_SCHEDULE_UUID, O_TYPE, O_STATUS, O_MESSAGE, O_SET_UUID, O_OPERATION_UUID, O_BACKUP_UUID, O_STARTED, O_UPDATED, O_FINISHED, O_DURATION, O_SCHEDULE_TIME, O_BYTES_TRANSFERRED, O_DEST_BLOCK_LEVEL_SIZE, O_OPTIONS, O_APP_CAST_ARCH, O_SEED_REQUEST_COMPLETED FROM OPERATION;");
 
             command.CommandText = @"DROP TABLE IF EXISTS [OPERATION];";
             command.ExecuteNonQuery();
@@ -356,9 +359,9 @@ CREATE TABLE [OPERATION] (
             command.ExecuteNonQuery();
 
             command.CommandText = @"INSERT INTO [OPERATION] 
-  (O_POLICY_UUID, O_DEVICE_UUID, O_SCHEDULE_UUID, O_TYPE, O_STATUS, O_MESSAGE, O_SET_UUID, O_OPERATION_UUID, O_BACKUP_UUID, O_STARTED, O_UPDATED, O_FINISHED, O_DURATION, O_SCHEDULE_TIME, O_BYTES_TRANSFERRED)
+  (O_POLICY_UUID, O_DEVICE_UUID, O_SCHEDULE_UUID, O_TYPE, O_STATUS, O_MESSAGE, O_SET_UUID, O_OPERATION_UUID, O_BACKUP_UUID, O_STARTED, O_UPDATED, O_FINISHED, O_DURATION, O_SCHEDULE_TIME, O_BYTES_TRANSFERRED, O_DEST_BLOCK_LEVEL_SIZE, O_OPTIONS, O_APP_CAST_ARCH, O_SEED_REQUEST_COMPLETED, O_PID)
 VALUES
-  (?,             ?,             ?,               ?,      ?,        ?,         ?,          ?,                ?,             ?,         ?,         ?,          ?,          ?,               ?)";
+  (?,             ?,             ?,               ?,      ?,        ?,         ?,          ?,                ?,             ?,         ?,         ?,          ?,          ?,               ?,                   ?,                       ?,         ?,               ?,                        ?)";
 
             foreach (var record in records)
             {
@@ -377,7 +380,12 @@ VALUES
                     record[("O_FINISHED")],
                     record[("O_DURATION")],
                     record[("O_SCHEDULE_TIME")],
-                    record[("O_BYTES_TRANSFERRED")]);
+                    record[("O_BYTES_TRANSFERRED")],
+                    record[("O_DEST_BLOCK_LEVEL_SIZE")],
+                    record[("O_OPTIONS")],
+                    record[("O_APP_CAST_ARCH")],
+                    record[("O_SEED_REQUEST_COMPLETED")],
+                    record[("O_PID")]);
             }
         }
 

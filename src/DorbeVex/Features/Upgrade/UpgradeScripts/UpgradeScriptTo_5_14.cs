@@ -67,13 +67,13 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         /// <summary>
         /// The rate is bytes per second from bytes and a duration in milliseconds; for example,
         /// 5000 bytes over 2000 ms gives 2500. Status values 1 to 3 are covered. A row with a zero
-        /// duration is left as it is, and the next step zeroes a NULL result.
+        /// or missing duration keeps its rate of 0.
         /// </summary>
         private void UpgradeScriptTo_5_14_OperationAndBundleRate(IDbCommand command)
         {
             for (var i = 1; i <= 3; i++)
             {
-                command.CommandText = string.Format("UPDATE [OPERATION] SET [O_OPERATION_RATE] = ([O_BYTES_TRANSFERRED] * 1000 / [O_DURATION]) WHERE O_STATUS = {0}", i);
+                command.CommandText = string.Format("UPDATE [OPERATION] SET [O_OPERATION_RATE] = ([O_BYTES_TRANSFERRED] * 1000 / [O_DURATION]) WHERE O_STATUS = {0} AND [O_DURATION] <> 0", i);
                 Program.Log.Debug(command.CommandText);
                 command.ExecuteNonQuery();
             }

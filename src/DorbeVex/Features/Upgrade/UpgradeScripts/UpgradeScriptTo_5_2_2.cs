@@ -45,7 +45,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 
                 Program.Log.Debug("Done ..");
 
-                StorageDb.ExecuteNonQuery("update version set version = ? ", false);
+                StorageDb.ExecuteNonQuery("update version set version = ? ", Version.ToString());
             }
         }
 

@@ -62,7 +62,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         }
 
         /// <summary>
-        /// Converts lastwritetimeutc from local time to UTC in pages of 10000 rowids.
+        /// Converts lastwritetimeutc from local time to UTC in pages of 10000 rows.
         /// </summary>
         private void AddNsecColumnsForDatabase(IDatabase db)
         {
@@ -79,7 +79,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 {
                     startId += 10000;
                 }
-                var query = string.Format("SELECT * FROM filesystem_watcher WHERE rowid >= {0} ORDER BY rowid LIMIT {1}", startId, 10000);
+                var query = string.Format("SELECT * FROM filesystem_watcher ORDER BY rowid LIMIT {1} OFFSET {0}", startId, 10000);
                 var rows = db.ExecuteQuery(query);
 
                 if (rows.Count == 0)
@@ -117,8 +117,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                         transaction.Commit();
                     }
                 }
-                // This number is the page's start rowid plus its row count, which is not a running
-                // total of updated rows.
+                // The page's offset plus its row count: the running total of updated rows.
                 Program.Log.Info("Added on {0} rows", startId + rows.Count);
             }
         }

@@ -91,10 +91,10 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             string profile = string.Empty;
             try
             {
+                profile = row.As<string>("Profile");
                 // ToLocalTime uses this machine's time zone at upgrade time.
                 DateTime nextScheduledStartDate = row.As<DateTime>("NextScheduledStartUtc").ToLocalTime();
                 DateTime lastAttemptedStartDate = row.As<DateTime>("LastAttemptedStartUtc").ToLocalTime();
-                profile = row.As<string>("Profile");
                 StorageDb.ExecuteNonQuery(UpgradeScriptFor5_9.UpdateProfileLocalTimes, nextScheduledStartDate,
                     lastAttemptedStartDate, profile);
             }

@@ -149,7 +149,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts {
                         Task tsk = ts.GetTask( oldTaskName );
                         var tskExeAction = tsk.Definition.Actions.FirstOrDefault() as ExecAction;
                         // The task already points at the launcher, so there is nothing to do.
-                        if ( tskExeAction != null && exeLauncherFileName.Equals( tskExeAction.Path.Trim(), StringComparison.OrdinalIgnoreCase ) )
+                        if ( tskExeAction != null && exeLauncherFileName.Equals( Path.GetFileName( tskExeAction.Path.Trim() ), StringComparison.OrdinalIgnoreCase ) )
                             return;
 
                         // Read before deletion, because the same definition object is registered

@@ -56,7 +56,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts {
 
                                                 ts.RootFolder.RegisterTaskDefinition( task.Name, task.Definition, TaskCreation.CreateOrUpdate, userId, null, task.Definition.Principal.LogonType, null );
 
-                                                Program.Log.Debug( @"    Changed Principal.RunLevel succesfully for task '{0}'" );
+                                                Program.Log.Debug( @"    Changed Principal.RunLevel succesfully for task '{0}'", task.Name );
                                                 count++;
                                                 // Skips the "not our action" log line below.
                                                 continue;
