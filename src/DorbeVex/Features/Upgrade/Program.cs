@@ -20,8 +20,7 @@ namespace DorbeVex.Features.Upgrade
 				// Created lazily on first use and writes to the temp folder at Warn level, so the
 				// Debug and Info calls below reach the file only if the logger lets lower levels
 				// through.
-				ILog result = log ?? (log = new FileLogger(Path.GetTempPath(), l.cw(-976459350), LogLevel.Warn));
-				return result;
+				return log ?? (log = new FileLogger(Path.GetTempPath(), l.cw(-976459350), LogLevel.Warn));
 			}
 		}
 
@@ -30,11 +29,8 @@ namespace DorbeVex.Features.Upgrade
 		{
 			// Logged before the handler is attached, so a failure this early is not caught by
 			// OnUnhandledException.
-			Program.Log.Debug(l.cw(-976455955), new object[]
-			{
-				Assembly.GetCallingAssembly().FullName
-			});
-			AppDomain.CurrentDomain.UnhandledException += Program.OnUnhandledException;
+			Log.Debug(l.cw(-976455955), Assembly.GetCallingAssembly().FullName);
+			AppDomain.CurrentDomain.UnhandledException += OnUnhandledException;
 			bool showUsage = false;
 			int result;
 			try
@@ -63,8 +59,7 @@ namespace DorbeVex.Features.Upgrade
 			}
 			// Usage follows a command line that could not be parsed; parsing it again here would
 			// only throw again.
-			bool printUsage = showUsage;
-			if (printUsage)
+			if (showUsage)
 			{
 				Log.Info(new CommandLineParser<UpgradeCommandLine>().Usage());
 			}
@@ -78,39 +73,39 @@ namespace DorbeVex.Features.Upgrade
 		/// </summary>
 		private static void RunUpgradeScripts()
 		{
-			new UpgradeScriptTo_4_5_5(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_4_8(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_4_9(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_0_2(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_1(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_2(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_2_1(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_2_2(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_2_3(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_2_4(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_3(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_4(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_5(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_6(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_7(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_7_2(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_8(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_9(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_10(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_11(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_13(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_14(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_15(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_5_17(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_1_1(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_2_0(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_3(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_4(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_5(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_5_8(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_6(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_6_9(Program.GetCommandLine()).Run();
-			new UpgradeScriptTo_7_3(Program.GetCommandLine()).Run();
+			new UpgradeScriptTo_4_5_5(GetCommandLine()).Run();
+			new UpgradeScriptTo_4_8(GetCommandLine()).Run();
+			new UpgradeScriptTo_4_9(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_0_2(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_1(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_2(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_2_1(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_2_2(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_2_3(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_2_4(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_3(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_4(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_5(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_6(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_7(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_7_2(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_8(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_9(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_10(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_11(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_13(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_14(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_15(GetCommandLine()).Run();
+			new UpgradeScriptTo_5_17(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_1_1(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_2_0(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_3(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_4(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_5(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_5_8(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_6(GetCommandLine()).Run();
+			new UpgradeScriptTo_6_9(GetCommandLine()).Run();
+			new UpgradeScriptTo_7_3(GetCommandLine()).Run();
 		}
 
 		/// <summary>
@@ -118,38 +113,21 @@ namespace DorbeVex.Features.Upgrade
 		/// </summary>
 		private static UpgradeCommandLine GetCommandLine()
 		{
-			bool parsed = Program.commandLine != null;
-			UpgradeCommandLine result;
-			if (parsed)
-			{
-				result = Program.commandLine;
-			}
-			else
+			if (commandLine == null)
 			{
 				// The raw command line is cut after the program name, and any quotes around that
 				// name are trimmed first, so that the rest is passed on unchanged.
 				int exeLength = Environment.GetCommandLineArgs()[0].Length;
-				string arguments = Environment.CommandLine.TrimStart(new char[]
-				{
-					'"'
-				}).Substring(exeLength).TrimStart(new char[]
-				{
-					'"'
-				});
-				Log.Debug(l.cw(-976456097), new object[]
-				{
-					arguments
-				});
-				CommandLineParser<UpgradeCommandLine> parser = new CommandLineParser<UpgradeCommandLine>();
-				Program.commandLine = parser.Parse(arguments);
-				result = Program.commandLine;
+				string arguments = Environment.CommandLine.TrimStart('"').Substring(exeLength).TrimStart('"');
+				Log.Debug(l.cw(-976456097), arguments);
+				commandLine = new CommandLineParser<UpgradeCommandLine>().Parse(arguments);
 			}
-			return result;
+			return commandLine;
 		}
 
 		private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
 		{
-			Program.Log.Fatal((Exception)e.ExceptionObject, l.cw(-976456128));
+			Log.Fatal((Exception)e.ExceptionObject, l.cw(-976456128));
 		}
 	}
 }

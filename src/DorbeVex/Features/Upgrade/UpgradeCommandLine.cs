@@ -24,23 +24,15 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				string result = appDir;
-				return result;
+				return appDir;
 			}
 			set
 			{
-				bool isEmpty = string.IsNullOrEmpty(value);
-				if (isEmpty)
+				if (string.IsNullOrEmpty(value))
 				{
 					throw new ArgumentNullException(l.cw(-976459598), l.cw(-976459479));
 				}
-				appDir = (Path.IsPathRooted(value) ? value.TrimEnd(new char[]
-				{
-					Path.DirectorySeparatorChar
-				}) : Path.GetFullPath(value).TrimEnd(new char[]
-				{
-					Path.DirectorySeparatorChar
-				}));
+				appDir = (Path.IsPathRooted(value) ? value : Path.GetFullPath(value)).TrimEnd(Path.DirectorySeparatorChar);
 			}
 		}
 
@@ -49,13 +41,11 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				string result = versionString;
-				return result;
+				return versionString;
 			}
 			set
 			{
-				bool isEmpty = string.IsNullOrEmpty(value);
-				if (isEmpty)
+				if (string.IsNullOrEmpty(value))
 				{
 					throw new ArgumentNullException(l.cw(-976459598), l.cw(-976474221));
 				}
@@ -70,8 +60,7 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				Version result = version;
-				return result;
+				return version;
 			}
 		}
 
@@ -80,13 +69,11 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				string result = productName;
-				return result;
+				return productName;
 			}
 			set
 			{
-				bool isEmpty = string.IsNullOrEmpty(value);
-				if (isEmpty)
+				if (string.IsNullOrEmpty(value))
 				{
 					throw new ArgumentNullException(l.cw(-976459598), l.cw(-976459456));
 				}
@@ -100,18 +87,15 @@ namespace DorbeVex.Features.Upgrade
 		/// </summary>
 		public UpgradeCommandLine([CommandLineParameter("AppDir")] string appDir, [CommandLineParameter("Version")] string version, [CommandLineParameter("ProductName")] string productName)
 		{
-			bool noAppDir = string.IsNullOrEmpty(appDir);
-			if (noAppDir)
+			if (string.IsNullOrEmpty(appDir))
 			{
 				throw new ArgumentException(l.cw(-976459304), l.cw(-976459479));
 			}
-			bool noVersion = string.IsNullOrEmpty(version);
-			if (noVersion)
+			if (string.IsNullOrEmpty(version))
 			{
 				throw new ArgumentException(l.cw(-976459492), l.cw(-976459394));
 			}
-			bool noProductName = string.IsNullOrEmpty(productName);
-			if (noProductName)
+			if (string.IsNullOrEmpty(productName))
 			{
 				throw new ArgumentException(l.cw(-976459414), l.cw(-976459456));
 			}
@@ -120,12 +104,10 @@ namespace DorbeVex.Features.Upgrade
 			this.productName = productName;
 			// This check is always true after the guards above; it strips one trailing letter the
 			// same way the VersionString setter does.
-			bool hasVersion = !string.IsNullOrEmpty(this.versionString);
-			if (hasVersion)
+			if (!string.IsNullOrEmpty(this.versionString))
 			{
 				int length = this.versionString.Length;
-				bool endsWithLetter = char.IsLetter(this.versionString[length - 1]);
-				if (endsWithLetter)
+				if (char.IsLetter(this.versionString[length - 1]))
 				{
 					this.versionString = this.versionString.Substring(0, length - 1);
 				}

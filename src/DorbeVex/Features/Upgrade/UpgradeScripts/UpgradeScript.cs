@@ -37,46 +37,29 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		/// </summary>
 		protected virtual bool CanRun()
 		{
-			bool canRun = cmdLine.Version < Version;
-			return canRun;
+			return cmdLine.Version < Version;
 		}
 
 		public virtual void Run()
 		{
-			bool skip = !CanRun();
-			if (skip)
+			if (!CanRun())
 			{
-				Program.Log.Info(l.cw(-976461533), new object[]
-				{
-					Version
-				});
+				Program.Log.Info(l.cw(-976461533), Version);
 				return;
 			}
-			Program.Log.Debug(l.cw(-976461462), new object[]
-			{
-				Version
-			});
+			Program.Log.Debug(l.cw(-976461462), Version);
 			RunImpl();
-			Program.Log.Debug(l.cw(-976461502), new object[]
-			{
-				Version
-			});
+			Program.Log.Debug(l.cw(-976461502), Version);
 		}
 
 		protected IDatabase MdbConfig
 		{
 			get
 			{
-				IDatabase database = mdbConfig;
-				if (database == null)
+				return mdbConfig ?? (mdbConfig = new Database(new SqliteDatabaseAdapter(MdbConfigPath))
 				{
-					database = (mdbConfig = new Database(new SqliteDatabaseAdapter(MdbConfigPath))
-					{
-						Log = Program.Log
-					});
-				}
-				IDatabase result = database;
-				return result;
+					Log = Program.Log
+				});
 			}
 		}
 
@@ -84,16 +67,10 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		{
 			get
 			{
-				IDatabase database = mdbProtect;
-				if (database == null)
+				return mdbProtect ?? (mdbProtect = new Database(new SqliteDatabaseAdapter(MdbProtectPath))
 				{
-					database = (mdbProtect = new Database(new SqliteDatabaseAdapter(MdbProtectPath))
-					{
-						Log = Program.Log
-					});
-				}
-				IDatabase result = database;
-				return result;
+					Log = Program.Log
+				});
 			}
 		}
 
@@ -101,8 +78,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		{
 			get
 			{
-				string path = Path.Combine(cmdLine.AppDir, l.cw(-976461675));
-				return path;
+				return Path.Combine(cmdLine.AppDir, l.cw(-976461675));
 			}
 		}
 
@@ -110,8 +86,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		{
 			get
 			{
-				string path = Path.Combine(cmdLine.AppDir, l.cw(-976461690));
-				return path;
+				return Path.Combine(cmdLine.AppDir, l.cw(-976461690));
 			}
 		}
 
@@ -119,13 +94,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		{
 			get
 			{
-				XmlFile config = appConfig;
-				if (config == null)
-				{
-					config = (appConfig = new AppConfigFile(Path.Combine(cmdLine.AppDir, l.cw(-976461591)), Program.Log));
-				}
-				XmlFile result = config;
-				return result;
+				return appConfig ?? (appConfig = new AppConfigFile(Path.Combine(cmdLine.AppDir, l.cw(-976461591)), Program.Log));
 			}
 		}
 
@@ -136,8 +105,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 				string commonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 				// The empty-string check is always true, so this always returns the common
 				// application data folder itself.
-				string root = string.IsNullOrEmpty(string.Empty) ? commonData : Path.Combine(commonData, string.Empty);
-				return root;
+				return string.IsNullOrEmpty(string.Empty) ? commonData : Path.Combine(commonData, string.Empty);
 			}
 		}
 
@@ -145,8 +113,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		{
 			get
 			{
-				string folder = Path.Combine(CommonApplicationDataFolderRoot, CurrentProductName);
-				return folder;
+				return Path.Combine(CommonApplicationDataFolderRoot, CurrentProductName);
 			}
 		}
 
@@ -158,8 +125,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		{
 			get
 			{
-				string name = AppConfig.GetValue<string>(l.cw(-976461613));
-				return name;
+				return AppConfig.GetValue<string>(l.cw(-976461613));
 			}
 		}
 
@@ -167,8 +133,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 		{
 			get
 			{
-				string name = cmdLine.ProductName;
-				return name;
+				return cmdLine.ProductName;
 			}
 		}
 	}
