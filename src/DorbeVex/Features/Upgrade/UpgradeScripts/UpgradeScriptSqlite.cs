@@ -26,10 +26,10 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
     {
         #region Common variable
         /// <summary>
-        /// Filled on the first call to GetDirectoriesToUpgrade and reused afterwards, so the move
+        /// Filled on the first call to GetFilesToUpgrade and reused afterwards, so the move
         /// pass and the delete pass in Run see the same list of files.
         /// </summary>
-        private List<string> mDirectoryToDelete;
+        private List<string> mFilesToUpgrade;
 
         /// <summary>
         /// Volatile so the double-checked lock in StorageDb never hands out a reference before it
@@ -54,8 +54,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         /// </summary>
         protected override bool CanRun()
         {
-            var canRun = base.CanRun() || StorageDbVersion() < Version;
-            return canRun;
+            return base.CanRun() || StorageDbVersion() < Version;
         }
 
         /// <summary>
@@ -73,11 +72,10 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 
             Program.Log.Debug("Upgrading to v{Version}", Version);
 
-            // Update the config db from the previous version to the current version
-            var mDbStorageUpgradeFlag = UpgradeMdbConfig();
+            var productNameChanged = ProductNameChanged();
 
             // Do we have information from Previous Version which have to be transfer
-            if (mDbStorageUpgradeFlag)
+            if (productNameChanged)
             {
                 // The move target lives in this folder, so it has to exist before any file is
                 // moved into it.
@@ -85,8 +83,8 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                     Directory.CreateDirectory(CommonApplicationDataFolder);
 
                 // Success then copy the info from the different path
-                foreach (var previousDir in GetDirectoriesToUpgrade())
-                    UpgradeConfigurationFileToNewFolder(previousDir, Path.Combine(CommonApplicationDataFolder, Path.GetFileName(previousDir)));
+                foreach (var previousFile in GetFilesToUpgrade())
+                    UpgradeConfigurationFileToNewFolder(previousFile, Path.Combine(CommonApplicationDataFolder, Path.GetFileName(previousFile)));
             }
 
             // Do we have to upgrade the storage database
@@ -97,12 +95,12 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             RunImpl();
 
             // Only files that were left behind are deleted here; files that were moved are already
-            // gone, and DeleteDirectoriesToUpgrade returns at once for a missing file.
-            if (mDbStorageUpgradeFlag)
+            // gone, and DeleteFile returns at once for a missing file.
+            if (productNameChanged)
             {
                 // delete the old files from previous version
-                foreach (var dir in GetDirectoriesToUpgrade())
-                    DeleteDirectoriesToUpgrade(dir);
+                foreach (var file in GetFilesToUpgrade())
+                    DeleteFile(file);
             }
 
             // Read again after RunImpl, because RunImpl may have written to the storage database.
@@ -129,19 +127,18 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 // For LANBackup, versions below 6.3.2, and versions from 6.4.0 up to but not
                 // including 6.5.2, are treated as coming from "LCD". For example, 6.4.5 maps to
                 // "LCD" and 6.3.5 does not.
-                var previousProductName = CurrentProductName.Equals("LANBackup", StringComparison.OrdinalIgnoreCase) && (cmdLine.Version < new Version(6, 3, 2) || (cmdLine.Version >= new Version(6, 4, 0) && cmdLine.Version < new Version(6, 5, 2))) ? @"LCD" : base.PreviousProductName;
-                return previousProductName;
+                return CurrentProductName.Equals("LANBackup", StringComparison.OrdinalIgnoreCase) && (cmdLine.Version < new Version(6, 3, 2) || (cmdLine.Version >= new Version(6, 4, 0) && cmdLine.Version < new Version(6, 5, 2))) ? @"LCD" : base.PreviousProductName;
             }
         }
         #endregion
         #region Generic
         /// <summary>
-        /// Upgrade the mdbConfig from the previous version of the software to the current one
+        /// Whether the product name changed, so that the previous product's files have to be
+        /// carried over
         /// </summary>
-        /// <returns>Success or not</returns>
-        private bool UpgradeMdbConfig()
+        private bool ProductNameChanged()
         {
-            // Same version, we do not have to upgrade the mdb
+            // Same product, there is nothing to carry over
             if (PreviousProductName.Equals(CurrentProductName, StringComparison.OrdinalIgnoreCase))
                 return false;
             // Any difference in product name, ignoring case, means old data has to be carried over
@@ -150,44 +147,41 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         }
 
         /// <summary>
-        /// Despite the name, this returns the files at the top level of the chosen old folder;
-        /// subfolders are not included. It returns an empty array when no folder is found or the
-        /// lookup throws.
+        /// Returns the files at the top level of the chosen old folder; subfolders are not
+        /// included. It returns an empty array when no folder is found or the lookup throws.
         /// </summary>
-        private string[] GetDirectoriesToUpgrade()
+        private string[] GetFilesToUpgrade()
         {
-            if (mDirectoryToDelete == null)
+            if (mFilesToUpgrade == null)
             {
-                mDirectoryToDelete = new List<string>();
+                mFilesToUpgrade = new List<string>();
 
-                var tmp = string.Empty;
+                var previousFolder = string.Empty;
                 try
                 {
-                    // getUpgradePath may throw, for example when the ProgramData root cannot be
-                    // listed. The catch leaves the cached list empty, and it stays empty for the
-                    // rest of this instance.
-                    tmp = getUpgradePath();
+                    // GetPreviousProductFolder may throw, for example when the ProgramData root
+                    // cannot be listed. The catch leaves the cached list empty, and it stays empty
+                    // for the rest of this instance.
+                    previousFolder = GetPreviousProductFolder();
 
                     // Ensure the folder exists
-                    if (!string.IsNullOrEmpty(tmp))
-                        mDirectoryToDelete.AddRange(Directory.GetFiles(tmp));
+                    if (!string.IsNullOrEmpty(previousFolder))
+                        mFilesToUpgrade.AddRange(Directory.GetFiles(previousFolder));
                 }
                 catch (Exception ex)
                 {
-                    Program.Log.Error("Directory {PreviousFolder} is clean up - {PreviousProductName} does not exist - {Message}", tmp, PreviousProductName, ex.Message);
+                    Program.Log.Error("Directory {PreviousFolder} is clean up - {PreviousProductName} does not exist - {Message}", previousFolder, PreviousProductName, ex.Message);
                 }
             }
 
-            var tmpDirs = mDirectoryToDelete.ToArray();
-
-            return tmpDirs;
+            return mFilesToUpgrade.ToArray();
         }
 
         /// <summary>
         /// Looks for a folder named PreviousProductName directly under ProgramData and one level
         /// below it, then returns the one created most recently, or null if none is found.
         /// </summary>
-        private string getUpgradePath()
+        private string GetPreviousProductFolder()
         {
             // get Commun data directory for the computer
             var directory = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
@@ -217,22 +211,22 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             }
 
             // remove the ones in drives, but not in this computer
-            var remoteDirectorytoRemove = new List<string>(listOfDirToCheck);
+            var localDirectories = new List<string>(listOfDirToCheck);
             foreach (var dir in listOfDirToCheck)
             {
                 var theDirInfo = new DirectoryInfo(dir);
                 // Drops candidates whose parent has both the System and ReparsePoint attributes,
                 // such as junctions and mount points.
                 if (theDirInfo.Parent != null && ((theDirInfo.Parent.Attributes & FileAttributes.System) == FileAttributes.System && (theDirInfo.Parent.Attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint))
-                    remoteDirectorytoRemove.Remove(dir);
+                    localDirectories.Remove(dir);
             }
 
             // When several candidates remain, the one with the latest creation time wins.
-            var lastDir = remoteDirectorytoRemove.Count > 0 ? remoteDirectorytoRemove.OrderBy(p => new DirectoryInfo(p).CreationTimeUtc).Last() : null;
+            var lastDir = localDirectories.Count > 0 ? localDirectories.OrderBy(p => new DirectoryInfo(p).CreationTimeUtc).Last() : null;
             return lastDir;
         }
 
-        private static void DeleteDirectoriesToUpgrade(string aFile)
+        private static void DeleteFile(string aFile)
         {
             // Does the file exist
             if (!File.Exists(aFile))
@@ -284,7 +278,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             {
                 // Is there already a configuration file, if so remove it
                 if (File.Exists(aNewFile))
-                    DeleteDirectoriesToUpgrade(aNewFile);
+                    DeleteFile(aNewFile);
 
                 // Move the file
                 File.Move(aOldFile, aNewFile);
