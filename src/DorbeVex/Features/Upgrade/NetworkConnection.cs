@@ -51,8 +51,7 @@ namespace DorbeVex.Features.Upgrade
 		/// </summary>
 		public NetworkConnection(string networkName, NetworkCredential credential)
 		{
-			bool isEmpty = string.IsNullOrEmpty(networkName);
-			if (isEmpty)
+			if (string.IsNullOrEmpty(networkName))
 			{
 				throw new ArgumentNullException(l.cw(-976455732));
 			}
@@ -64,8 +63,7 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				string name = networkName;
-				return name;
+				return networkName;
 			}
 		}
 
@@ -77,12 +75,7 @@ namespace DorbeVex.Features.Upgrade
 		{
 			try
 			{
-				bool exists = Directory.Exists(networkName);
-				if (exists)
-				{
-					return true;
-				}
-				return false;
+				return Directory.Exists(networkName);
 			}
 			catch (Exception ex)
 			{
@@ -100,31 +93,28 @@ namespace DorbeVex.Features.Upgrade
 				DisplayType = ResourceDisplaytype.Share,
 				RemoteName = networkName
 			};
-			int result = NetworkConnection.WNetAddConnection2(netResource, credential.Password, credential.UserName, 0);
+			int result = WNetAddConnection2(netResource, credential.Password, credential.UserName, 0);
 			// Result 1219 means a connection to the same server already exists under other
 			// credentials, so that connection is cancelled by force and the add is tried once
 			// more.
-			bool multipleConnections = result == 1219;
-			if (multipleConnections)
+			if (result == 1219)
 			{
 				Program.Log.Debug(l.cw(-976455874));
-				result = NetworkConnection.WNetCancelConnection2(networkName, 0, true);
+				result = WNetCancelConnection2(networkName, 0, true);
 				Program.Log.Debug(l.cw(-976455818) + new Win32Exception(result).Message);
-				result = NetworkConnection.WNetAddConnection2(netResource, credential.Password, credential.UserName, 0);
+				result = WNetAddConnection2(netResource, credential.Password, credential.UserName, 0);
 				Program.Log.Debug(l.cw(-976455860) + new Win32Exception(result).Message);
 			}
 			// Only the result of the last add attempt decides failure; the result of the cancel is
 			// only logged.
-			bool failed = result != 0;
-			if (failed)
+			if (result != 0)
 			{
 				throw new Win32Exception(result);
 			}
 			// Set before the directory check so that Close still cancels the mapping when the
 			// share connects but cannot be read.
 			connected = true;
-			bool notAccessible = !Directory.Exists(networkName);
-			if (notAccessible)
+			if (!Directory.Exists(networkName))
 			{
 				throw new CannotAccessNetworkShareException(string.Format(l.cw(-976456023), networkName));
 			}
@@ -133,12 +123,11 @@ namespace DorbeVex.Features.Upgrade
 
 		public void Close()
 		{
-			bool notConnected = !connected;
-			if (notConnected)
+			if (!connected)
 			{
 				return;
 			}
-			NetworkConnection.WNetCancelConnection2(networkName, 0, true);
+			WNetCancelConnection2(networkName, 0, true);
 			connected = false;
 		}
 
@@ -146,8 +135,7 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				bool isOpened = opened;
-				return isOpened;
+				return opened;
 			}
 		}
 
@@ -157,8 +145,7 @@ namespace DorbeVex.Features.Upgrade
 			{
 				// With no credential the login falls back to the same fixed name that
 				// IsGuestConnection treats as guest.
-				string login = (credential == null) ? l.cw(-976455943) : credential.UserName;
-				return login;
+				return (credential == null) ? l.cw(-976455943) : credential.UserName;
 			}
 		}
 
@@ -166,17 +153,11 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				bool noCredential = credential == null;
-				string password;
-				if (noCredential)
+				if (credential == null)
 				{
-					password = string.Empty;
+					return string.Empty;
 				}
-				else
-				{
-					password = (string.IsNullOrEmpty(credential.Password) ? string.Empty : credential.Password);
-				}
-				return password;
+				return string.IsNullOrEmpty(credential.Password) ? string.Empty : credential.Password;
 			}
 		}
 
@@ -184,8 +165,7 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				bool isGuest = string.IsNullOrEmpty(Login) || Login.Equals(l.cw(-976455943), StringComparison.OrdinalIgnoreCase);
-				return isGuest;
+				return string.IsNullOrEmpty(Login) || Login.Equals(l.cw(-976455943), StringComparison.OrdinalIgnoreCase);
 			}
 		}
 
@@ -197,13 +177,7 @@ namespace DorbeVex.Features.Upgrade
 		{
 			get
 			{
-				string value = root;
-				if (value == null)
-				{
-					value = (root = Path.GetPathRoot(networkName));
-				}
-				string result = value;
-				return result;
+				return root ?? (root = Path.GetPathRoot(networkName));
 			}
 		}
 
@@ -214,14 +188,12 @@ namespace DorbeVex.Features.Upgrade
 
 		public override string ToString()
 		{
-			string name = networkName;
-			return name;
+			return networkName;
 		}
 
 		public bool IsRoot()
 		{
-			bool isRoot = networkName.Equals(Root, StringComparison.OrdinalIgnoreCase);
-			return isRoot;
+			return networkName.Equals(Root, StringComparison.OrdinalIgnoreCase);
 		}
 
 		public void Dispose()
@@ -236,8 +208,7 @@ namespace DorbeVex.Features.Upgrade
 		protected virtual void Dispose(bool disposing)
 		{
 			Close();
-			bool suppress = disposing;
-			if (suppress)
+			if (disposing)
 			{
 				GC.SuppressFinalize(this);
 			}
@@ -249,25 +220,15 @@ namespace DorbeVex.Features.Upgrade
 		/// </summary>
 		public bool IsSameAs(NetworkConnection other)
 		{
-			bool isNull = other == null;
-			bool result;
-			if (isNull)
+			if (other == null)
 			{
-				result = false;
+				return false;
 			}
-			else
+			if (other == this)
 			{
-				bool isSelf = (object)other == (object)this;
-				if (isSelf)
-				{
-					result = true;
-				}
-				else
-				{
-					result = (other.networkName.Equals(networkName, StringComparison.OrdinalIgnoreCase) & other.Login.Equals(Login, StringComparison.OrdinalIgnoreCase) & other.Password.Equals(Password, StringComparison.OrdinalIgnoreCase));
-				}
+				return true;
 			}
-			return result;
+			return other.networkName.Equals(networkName, StringComparison.OrdinalIgnoreCase) & other.Login.Equals(Login, StringComparison.OrdinalIgnoreCase) & other.Password.Equals(Password, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 }
