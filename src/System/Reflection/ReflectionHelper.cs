@@ -59,15 +59,11 @@ namespace System.Reflection {
         }
 
         public static T InvokeMethod<T>( Type type, string methodName, params object[] args ) {
-            object instance = Activator.CreateInstance( type );
-            T result = InvokeMethod<T>( instance, methodName, args );
-            return result;
+            return InvokeMethod<T>( Activator.CreateInstance( type ), methodName, args );
         }
 
         public static T InvokeMethod<T>( Type type, object[] constructorArgs, string methodName, params object[] args ) {
-            object instance = Activator.CreateInstance( type, constructorArgs );
-            T result = InvokeMethod<T>( instance, methodName, args );
-            return result;
+            return InvokeMethod<T>( Activator.CreateInstance( type, constructorArgs ), methodName, args );
         }
 
         public static T InvokeMethod<T>( object instance, string methodName, params object[] args ) {
@@ -75,9 +71,7 @@ namespace System.Reflection {
             // specific type is not found for a null argument.
             Type[] rgTypes = args == null || args.Length == 0 ? Type.EmptyTypes : Array.ConvertAll( args, o => o == null ? typeof( object ) : o.GetType() );
 
-
-            T result = InvokeMethod<T>( instance, methodName, rgTypes, args );
-            return result;
+            return InvokeMethod<T>( instance, methodName, rgTypes, args );
         }
 
         public static T InvokeMethod<T>( object instance, string methodName, Type[] rgTypes, object[] args ) {
@@ -89,8 +83,7 @@ namespace System.Reflection {
                     // A result that already is a T is returned as it is; otherwise a null result
                     // converts to null for reference types and throws for value types.
                     object value = method.Invoke( instance, args );
-                    T result = value is T ? ( T )value : ( T )Convert.ChangeType( value, typeof( T ) );
-                    return result;
+                    return value is T ? ( T )value : ( T )Convert.ChangeType( value, typeof( T ) );
                 }
             }
 

@@ -8,32 +8,29 @@ namespace DorbeVex.Common.DB
 {
 	public class SqliteDatabaseAdapter : IDatabaseAdapter
 	{
-		private readonly string connestionString;
+		private readonly string connectionString;
 
-		public SqliteDatabaseAdapter([NotNull] string cStr)
+		public SqliteDatabaseAdapter([NotNull] string fileName)
 		{
-			Guard.AgainstNullOrEmpty(cStr, "cStr");
-			connestionString = String.Format("Data Source={0}", cStr); ;
+			Guard.AgainstNullOrEmpty(fileName, "fileName");
+			connectionString = String.Format("Data Source={0}", fileName);
 		}
 
 		public IDbConnection NewConnection()
 		{
-			IDbConnection rez = new SQLiteConnection(connestionString);
-			return rez;
+			return new SQLiteConnection(connectionString);
 		}
 
 		public IDataParameter Parameter(object value)
 		{
-			IDataParameter rez = new SQLiteParameter { Value = value };
-			return rez;
+			return new SQLiteParameter { Value = value };
 		}
 
 		public IDataParameter ParameterWithName(string name, object value)
 		{
 			Guard.AgainstNullOrEmpty(name, "name");
 
-			IDataParameter rez = new SQLiteParameter { ParameterName = name, Value = value };
-			return rez;
+			return new SQLiteParameter { ParameterName = name, Value = value };
 		}
 
 		public bool ColumnExists(string tableName, string columnName)
@@ -80,8 +77,7 @@ namespace DorbeVex.Common.DB
 		{
 			Guard.AgainstNullOrEmpty(tableName, "tableName");
 
-			string query = String.Format("select ROWID from {0} LIMIT 1 OFFSET 0;", QuoteIdentifier(tableName));
-			return query;
+			return String.Format("select ROWID from {0} LIMIT 1 OFFSET 0;", QuoteIdentifier(tableName));
 		}
 
 		private static string QuoteIdentifier(string name)

@@ -89,7 +89,7 @@ namespace VALSAFEN.Client.Core.DB
 
 		public DatabaseRow ExecuteOne( [NotNull] IDbCommand cmd, params object[] parameters )
 		{
-			return ExecuteReaderInternal2( cmd, true, parameters ).FirstOrDefault();
+			return EnumerateRows( cmd, true, parameters ).FirstOrDefault();
 		}
 
 		/// <summary>
@@ -120,8 +120,7 @@ namespace VALSAFEN.Client.Core.DB
 		{
 			// Counts the id column, so the table must have one and rows with a null id are not
 			// counted.
-			long result = ExecuteScalar<long>( string.Format( "SELECT count(id) FROM {0} WHERE {1} = ?;", table, keyField ), value );
-			return result;
+			return ExecuteScalar<long>( string.Format( "SELECT count(id) FROM {0} WHERE {1} = ?;", table, keyField ), value );
 		}
 
 		/// <summary>
@@ -129,28 +128,24 @@ namespace VALSAFEN.Client.Core.DB
 		/// </summary>
 		public long ExecuteCount( [NotNull] string table )
 		{
-			long result = ExecuteScalar<long>( string.Format( "SELECT count(id) FROM {0};", table ) );
-			return result;
+			return ExecuteScalar<long>( string.Format( "SELECT count(id) FROM {0};", table ) );
 		}
 
 		public T GetRowID<T>( [NotNull] string table )
 		{
 			// The query text depends on the adapter, and T must be something CastTo can convert
 			// its result to.
-			T result = ExecuteScalar<T>( adapter.RowIDQuery( table ) );
-			return result;
+			return ExecuteScalar<T>( adapter.RowIDQuery( table ) );
 		}
 
 		public bool ColumnExists( [NotNull] string table, [NotNull] string column )
 		{
-			bool exists = adapter.ColumnExists( table, column );
-			return exists;
+			return adapter.ColumnExists( table, column );
 		}
 
 		public bool TableExists( [NotNull] string table )
 		{
-			bool exists = adapter.TableExists( table );
-			return exists;
+			return adapter.TableExists( table );
 		}
 
 		public void AddParameterWithName( IDbCommand cmd, string parameterName, object value )
@@ -225,8 +220,7 @@ namespace VALSAFEN.Client.Core.DB
 						// The connection is opened after the parameters are bound and closed again
 						// when the using block ends.
 						conn.Open();
-						int result = cmd.ExecuteNonQuery();
-						return result;
+						return cmd.ExecuteNonQuery();
 					}
 				}
 			}
@@ -239,14 +233,12 @@ namespace VALSAFEN.Client.Core.DB
 
 		public IReadOnlyCollection<DatabaseRow> ExecuteQuery( [NotNull] string sql, params object[] parameters )
 		{
-			IReadOnlyCollection<DatabaseRow> result = ExecuteInternal( sql, false, parameters );
-			return result;
+			return ExecuteInternal( sql, false, parameters );
 		}
 
 		public IReadOnlyCollection<DatabaseRow> ExecuteQuery( IDbCommand cmd, params object[] parameters )
 		{
-			IReadOnlyCollection<DatabaseRow> result = ExecuteReaderInternal( cmd, false, parameters );
-			return result;
+			return ExecuteReaderInternal( cmd, false, parameters );
 		}
 
 		/// <summary>
@@ -257,8 +249,7 @@ namespace VALSAFEN.Client.Core.DB
 		{
 			Guard.AgainstNull( cmd, "cmd" );
 
-			IEnumerable<DatabaseRow> result = ExecuteReaderInternal2( cmd, false, parameters );
-			return result;
+			return EnumerateRows( cmd, false, parameters );
 		}
 
 		public T ExecuteScalar<T>( [NotNull] string sql, params object[] parameters )
@@ -331,7 +322,7 @@ namespace VALSAFEN.Client.Core.DB
 				using ( IDbCommand cmd = conn.CreateCommand() )
 				{
 					cmd.CommandText = sql;
-					foreach ( DatabaseRow row in ExecuteReaderInternal2( cmd, false, parameters ) )
+					foreach ( DatabaseRow row in EnumerateRows( cmd, false, parameters ) )
 					{
 						yield return row;
 					}
@@ -371,7 +362,7 @@ namespace VALSAFEN.Client.Core.DB
 			{
 				// ToArray forces the lazy reader here, so reader errors are caught and logged in
 				// this method.
-				return ExecuteReaderInternal2( cmd, expectOnlyOneResult, parameters ).ToArray();
+				return EnumerateRows( cmd, expectOnlyOneResult, parameters ).ToArray();
 			}
 			catch ( Exception ex )
 			{
@@ -381,7 +372,7 @@ namespace VALSAFEN.Client.Core.DB
 		}
 
 		[NotNull, ItemNotNull]
-		IEnumerable<DatabaseRow> ExecuteReaderInternal2( [NotNull] IDbCommand cmd, bool expectOnlyOneResult, [ItemCanBeNull] object[] parameters )
+		IEnumerable<DatabaseRow> EnumerateRows( [NotNull] IDbCommand cmd, bool expectOnlyOneResult, [ItemCanBeNull] object[] parameters )
 		{
 			cmd.Parameters.Clear();
 			if ( parameters != null )
@@ -408,11 +399,7 @@ namespace VALSAFEN.Client.Core.DB
 					var rowDic = new Dictionary<string, object>( StringComparer.OrdinalIgnoreCase );
 					for ( int n = 0; n < rdr.FieldCount; n++ )
 					{
-						object fieldVal = rdr[n];
-						string fieldName = rdr.GetName( n );
-						rowDic.Add( fieldName, fieldVal );
-						fieldVal = null;
-						fieldName = null;
+						rowDic.Add( rdr.GetName( n ), rdr[n] );
 					}
 
 					yield return new DatabaseRow( rowDic );

@@ -53,8 +53,7 @@ namespace VALSAFEN.Client.Core.DB
 				throw new ArgumentNullException( "field" );
 			}
 
-			T value = CastTo<T>( this[field] );
-			return value;
+			return CastTo<T>( this[field] );
 		}
 
 		/// <summary>
@@ -152,8 +151,7 @@ namespace VALSAFEN.Client.Core.DB
 		{
 			get
 			{
-				string[] fields = dic.Keys.ToArray();
-				return fields;
+				return dic.Keys.ToArray();
 			}
 		}
 
@@ -165,8 +163,7 @@ namespace VALSAFEN.Client.Core.DB
 			}
 
 			// Uses the dictionary's own comparer, as the indexer does.
-			bool found = dic.ContainsKey( field );
-			return found;
+			return dic.ContainsKey( field );
 		}
 	}
 }
