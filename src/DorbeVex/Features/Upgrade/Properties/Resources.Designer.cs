@@ -19,13 +19,11 @@ namespace DorbeVex.Features.Upgrade.Properties
 		{
 			get
 			{
-				bool notCreated = Resources.resourceMan == null;
-				if (notCreated)
+				if (resourceMan == null)
 				{
-					Resources.resourceMan = new ResourceManager(l.cw(-976459372), typeof(Resources).Assembly);
+					resourceMan = new ResourceManager(l.cw(-976459372), typeof(Resources).Assembly);
 				}
-				ResourceManager manager = Resources.resourceMan;
-				return manager;
+				return resourceMan;
 			}
 		}
 
@@ -34,12 +32,11 @@ namespace DorbeVex.Features.Upgrade.Properties
 		{
 			get
 			{
-				CultureInfo culture = Resources.resourceCulture;
-				return culture;
+				return resourceCulture;
 			}
 			set
 			{
-				Resources.resourceCulture = value;
+				resourceCulture = value;
 			}
 		}
 

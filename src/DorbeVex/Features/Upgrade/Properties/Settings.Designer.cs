@@ -13,8 +13,7 @@ namespace DorbeVex.Features.Upgrade.Properties
 		{
 			get
 			{
-				Settings settings = Settings.defaultInstance;
-				return settings;
+				return defaultInstance;
 			}
 		}
 

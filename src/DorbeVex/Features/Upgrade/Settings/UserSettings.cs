@@ -17,21 +17,19 @@ namespace DorbeVex.Features.Upgrade.Settings
 
 		private static string GetSettingsFilePath(string userName)
 		{
-			string path = Path.Combine(UserSettings.CommonApplicationDataFolder, UserSettings.GetFileName(userName));
-			return path;
+			return Path.Combine(CommonApplicationDataFolder, GetFileName(userName));
 		}
 
 		public static UserSettings Load(string userName)
 		{
 			// When nothing can be loaded, empty default settings are returned, so callers never
 			// receive null.
-			UserSettings settings = (UserSettingsBase.Load<UserSettings>(UserSettings.GetSettingsFilePath(userName), Program.Log)) ?? new UserSettings();
-			return settings;
+			return Load<UserSettings>(GetSettingsFilePath(userName), Program.Log) ?? new UserSettings();
 		}
 
 		public void Save(string userName)
 		{
-			this.Save<UserSettings>(UserSettings.GetSettingsFilePath(userName));
+			Save<UserSettings>(GetSettingsFilePath(userName));
 		}
 	}
 }
