@@ -10,7 +10,7 @@ namespace VALSAFEN.SharedEverywhere
 			K = new uint[65];
 			for (var x = 1; x <= 64; x++)
 			{
-				K[x] = (uint)(Math.Abs(Math.Sin((double)x)) * (((long)(Int32.MaxValue) + 1) * 2.0));
+				K[x] = (uint)(Math.Abs(Math.Sin(x)) * (((long)(Int32.MaxValue) + 1) * 2.0));
 			}
 		}
 
@@ -32,8 +32,7 @@ namespace VALSAFEN.SharedEverywhere
 			if (source == null)
 				throw new ArgumentNullException("source");
 
-			byte[] result = ComputeHashInternal(source, 0, source.Length);
-			return result;
+			return ComputeHashInternal(source, 0, source.Length);
 		}
 
 		public byte[] ComputeHash(byte[] source, int index, int count)
@@ -47,8 +46,7 @@ namespace VALSAFEN.SharedEverywhere
 			if (index > source.Length - 1 || index + count > source.Length)
 				throw new ArgumentException("Index is out of range for array");
 
-			byte[] result = ComputeHashInternal(source, index, count);
-			return result;
+			return ComputeHashInternal(source, index, count);
 		}
 
 		private byte[] ComputeHashInternal(byte[] source, int offset, int length)
@@ -72,8 +70,7 @@ namespace VALSAFEN.SharedEverywhere
 				ProcessChunk(ref a, ref b, ref c, ref d, chunk);
 			}
 
-			byte[] result = GenerateHashResult(a, b, c, d);
-			return result;
+			return GenerateHashResult(a, b, c, d);
 		}
 
 		protected byte[] GeneratePaddingBlock(byte[] data, int offset, int length,
@@ -87,7 +84,7 @@ namespace VALSAFEN.SharedEverywhere
 			int i = 0;
 			for (; i < paddingBytesCount; i++)
 			{
-				padding[i] = data[offset + originalBlockCount * 64 + i];
+				padding[i] = data[offset + originalBlockCount * BlockLenghBytes + i];
 			}
 			padding[i++] = 0x80;
 			for (; i < k; i++)
@@ -121,99 +118,99 @@ namespace VALSAFEN.SharedEverywhere
 
 		private void Round1(ref uint a, ref uint b, ref uint c, ref uint d, uint[] x)
 		{
-			a = b + ShiftLeft(a + ((b & c) | ((~b) & d)) + x[0] + K[1], 7);
-			d = a + ShiftLeft(d + ((a & b) | ((~a) & c)) + x[1] + K[2], 12);
-			c = d + ShiftLeft(c + ((d & a) | ((~d) & b)) + x[2] + K[3], 17);
-			b = c + ShiftLeft(b + ((c & d) | ((~c) & a)) + x[3] + K[4], 22);
+			a = b + RotateLeft(a + ((b & c) | ((~b) & d)) + x[0] + K[1], 7);
+			d = a + RotateLeft(d + ((a & b) | ((~a) & c)) + x[1] + K[2], 12);
+			c = d + RotateLeft(c + ((d & a) | ((~d) & b)) + x[2] + K[3], 17);
+			b = c + RotateLeft(b + ((c & d) | ((~c) & a)) + x[3] + K[4], 22);
 
-			a = b + ShiftLeft(a + ((b & c) | (~b & d)) + x[4] + K[5], 7);
-			d = a + ShiftLeft(d + ((a & b) | (~a & c)) + x[5] + K[6], 12);
-			c = d + ShiftLeft(c + ((d & a) | (~d & b)) + x[6] + K[7], 17);
-			b = c + ShiftLeft(b + ((c & d) | (~c & a)) + x[7] + K[8], 22);
+			a = b + RotateLeft(a + ((b & c) | (~b & d)) + x[4] + K[5], 7);
+			d = a + RotateLeft(d + ((a & b) | (~a & c)) + x[5] + K[6], 12);
+			c = d + RotateLeft(c + ((d & a) | (~d & b)) + x[6] + K[7], 17);
+			b = c + RotateLeft(b + ((c & d) | (~c & a)) + x[7] + K[8], 22);
 
-			a = b + ShiftLeft(a + ((b & c) | (~b & d)) + x[8] + K[9], 7);
-			d = a + ShiftLeft(d + ((a & b) | (~a & c)) + x[9] + K[10], 12);
-			c = d + ShiftLeft(c + ((d & a) | (~d & b)) + x[10] + K[11], 17);
-			b = c + ShiftLeft(b + ((c & d) | (~c & a)) + x[11] + K[12], 22);
+			a = b + RotateLeft(a + ((b & c) | (~b & d)) + x[8] + K[9], 7);
+			d = a + RotateLeft(d + ((a & b) | (~a & c)) + x[9] + K[10], 12);
+			c = d + RotateLeft(c + ((d & a) | (~d & b)) + x[10] + K[11], 17);
+			b = c + RotateLeft(b + ((c & d) | (~c & a)) + x[11] + K[12], 22);
 
-			a = b + ShiftLeft(a + ((b & c) | (~b & d)) + x[12] + K[13], 7);
-			d = a + ShiftLeft(d + ((a & b) | (~a & c)) + x[13] + K[14], 12);
-			c = d + ShiftLeft(c + ((d & a) | (~d & b)) + x[14] + K[15], 17);
-			b = c + ShiftLeft(b + ((c & d) | (~c & a)) + x[15] + K[16], 22);
+			a = b + RotateLeft(a + ((b & c) | (~b & d)) + x[12] + K[13], 7);
+			d = a + RotateLeft(d + ((a & b) | (~a & c)) + x[13] + K[14], 12);
+			c = d + RotateLeft(c + ((d & a) | (~d & b)) + x[14] + K[15], 17);
+			b = c + RotateLeft(b + ((c & d) | (~c & a)) + x[15] + K[16], 22);
 		}
 
 		private void Round2(ref uint a, ref uint b, ref uint c, ref uint d, uint[] x)
 		{
-			a = b + ShiftLeft(a + ((b & d) | (c & ~d)) + x[1] + K[17], 5);
-			d = a + ShiftLeft(d + ((a & c) | (b & ~c)) + x[6] + K[18], 9);
-			c = d + ShiftLeft(c + ((d & b) | (a & ~b)) + x[11] + K[19], 14);
-			b = c + ShiftLeft(b + ((c & a) | (d & ~a)) + x[0] + K[20], 20);
+			a = b + RotateLeft(a + ((b & d) | (c & ~d)) + x[1] + K[17], 5);
+			d = a + RotateLeft(d + ((a & c) | (b & ~c)) + x[6] + K[18], 9);
+			c = d + RotateLeft(c + ((d & b) | (a & ~b)) + x[11] + K[19], 14);
+			b = c + RotateLeft(b + ((c & a) | (d & ~a)) + x[0] + K[20], 20);
 
-			a = b + ShiftLeft(a + ((b & d) | (c & ~d)) + x[5] + K[21], 5);
-			d = a + ShiftLeft(d + ((a & c) | (b & ~c)) + x[10] + K[22], 9);
-			c = d + ShiftLeft(c + ((d & b) | (a & ~b)) + x[15] + K[23], 14);
-			b = c + ShiftLeft(b + ((c & a) | (d & ~a)) + x[4] + K[24], 20);
+			a = b + RotateLeft(a + ((b & d) | (c & ~d)) + x[5] + K[21], 5);
+			d = a + RotateLeft(d + ((a & c) | (b & ~c)) + x[10] + K[22], 9);
+			c = d + RotateLeft(c + ((d & b) | (a & ~b)) + x[15] + K[23], 14);
+			b = c + RotateLeft(b + ((c & a) | (d & ~a)) + x[4] + K[24], 20);
 
-			a = b + ShiftLeft(a + ((b & d) | (c & ~d)) + x[9] + K[25], 5);
-			d = a + ShiftLeft(d + ((a & c) | (b & ~c)) + x[14] + K[26], 9);
-			c = d + ShiftLeft(c + ((d & b) | (a & ~b)) + x[3] + K[27], 14);
-			b = c + ShiftLeft(b + ((c & a) | (d & ~a)) + x[8] + K[28], 20);
+			a = b + RotateLeft(a + ((b & d) | (c & ~d)) + x[9] + K[25], 5);
+			d = a + RotateLeft(d + ((a & c) | (b & ~c)) + x[14] + K[26], 9);
+			c = d + RotateLeft(c + ((d & b) | (a & ~b)) + x[3] + K[27], 14);
+			b = c + RotateLeft(b + ((c & a) | (d & ~a)) + x[8] + K[28], 20);
 
-			a = b + ShiftLeft(a + ((b & d) | (c & ~d)) + x[13] + K[29], 5);
-			d = a + ShiftLeft(d + ((a & c) | (b & ~c)) + x[2] + K[30], 9);
-			c = d + ShiftLeft(c + ((d & b) | (a & ~b)) + x[7] + K[31], 14);
-			b = c + ShiftLeft(b + ((c & a) | (d & ~a)) + x[12] + K[32], 20);
+			a = b + RotateLeft(a + ((b & d) | (c & ~d)) + x[13] + K[29], 5);
+			d = a + RotateLeft(d + ((a & c) | (b & ~c)) + x[2] + K[30], 9);
+			c = d + RotateLeft(c + ((d & b) | (a & ~b)) + x[7] + K[31], 14);
+			b = c + RotateLeft(b + ((c & a) | (d & ~a)) + x[12] + K[32], 20);
 		}
 
 		private void Round3(ref uint a, ref uint b, ref uint c, ref uint d, uint[] x)
 		{
-			a = b + ShiftLeft(a + (b ^ c ^ d) + x[5] + K[33], 4);
-			d = a + ShiftLeft(d + (a ^ b ^ c) + x[8] + K[34], 11);
-			c = d + ShiftLeft(c + (d ^ a ^ b) + x[11] + K[35], 16);
-			b = c + ShiftLeft(b + (c ^ d ^ a) + x[14] + K[36], 23);
+			a = b + RotateLeft(a + (b ^ c ^ d) + x[5] + K[33], 4);
+			d = a + RotateLeft(d + (a ^ b ^ c) + x[8] + K[34], 11);
+			c = d + RotateLeft(c + (d ^ a ^ b) + x[11] + K[35], 16);
+			b = c + RotateLeft(b + (c ^ d ^ a) + x[14] + K[36], 23);
 
-			a = b + ShiftLeft(a + (b ^ c ^ d) + x[1] + K[37], 4);
-			d = a + ShiftLeft(d + (a ^ b ^ c) + x[4] + K[38], 11);
-			c = d + ShiftLeft(c + (d ^ a ^ b) + x[7] + K[39], 16);
-			b = c + ShiftLeft(b + (c ^ d ^ a) + x[10] + K[40], 23);
+			a = b + RotateLeft(a + (b ^ c ^ d) + x[1] + K[37], 4);
+			d = a + RotateLeft(d + (a ^ b ^ c) + x[4] + K[38], 11);
+			c = d + RotateLeft(c + (d ^ a ^ b) + x[7] + K[39], 16);
+			b = c + RotateLeft(b + (c ^ d ^ a) + x[10] + K[40], 23);
 
-			a = b + ShiftLeft(a + (b ^ c ^ d) + x[13] + K[41], 4);
-			d = a + ShiftLeft(d + (a ^ b ^ c) + x[0] + K[42], 11);
-			c = d + ShiftLeft(c + (d ^ a ^ b) + x[3] + K[43], 16);
-			b = c + ShiftLeft(b + (c ^ d ^ a) + x[6] + K[44], 23);
+			a = b + RotateLeft(a + (b ^ c ^ d) + x[13] + K[41], 4);
+			d = a + RotateLeft(d + (a ^ b ^ c) + x[0] + K[42], 11);
+			c = d + RotateLeft(c + (d ^ a ^ b) + x[3] + K[43], 16);
+			b = c + RotateLeft(b + (c ^ d ^ a) + x[6] + K[44], 23);
 
-			a = b + ShiftLeft(a + (b ^ c ^ d) + x[9] + K[45], 4);
-			d = a + ShiftLeft(d + (a ^ b ^ c) + x[12] + K[46], 11);
-			c = d + ShiftLeft(c + (d ^ a ^ b) + x[15] + K[47], 16);
-			b = c + ShiftLeft(b + (c ^ d ^ a) + x[2] + K[48], 23);
+			a = b + RotateLeft(a + (b ^ c ^ d) + x[9] + K[45], 4);
+			d = a + RotateLeft(d + (a ^ b ^ c) + x[12] + K[46], 11);
+			c = d + RotateLeft(c + (d ^ a ^ b) + x[15] + K[47], 16);
+			b = c + RotateLeft(b + (c ^ d ^ a) + x[2] + K[48], 23);
 		}
 
 		private void Round4(ref uint a, ref uint b, ref uint c, ref uint d, uint[] x)
 		{
-			a = b + ShiftLeft(a + (c ^ (b | ~d)) + x[0] + K[49], 6);
-			d = a + ShiftLeft(d + (b ^ (a | ~c)) + x[7] + K[50], 10);
-			c = d + ShiftLeft(c + (a ^ (d | ~b)) + x[14] + K[51], 15);
-			b = c + ShiftLeft(b + (d ^ (c | ~a)) + x[5] + K[52], 21);
+			a = b + RotateLeft(a + (c ^ (b | ~d)) + x[0] + K[49], 6);
+			d = a + RotateLeft(d + (b ^ (a | ~c)) + x[7] + K[50], 10);
+			c = d + RotateLeft(c + (a ^ (d | ~b)) + x[14] + K[51], 15);
+			b = c + RotateLeft(b + (d ^ (c | ~a)) + x[5] + K[52], 21);
 
-			a = b + ShiftLeft(a + (c ^ (b | ~d)) + x[12] + K[53], 6);
-			d = a + ShiftLeft(d + (b ^ (a | ~c)) + x[3] + K[54], 10);
-			c = d + ShiftLeft(c + (a ^ (d | ~b)) + x[10] + K[55], 15);
-			b = c + ShiftLeft(b + (d ^ (c | ~a)) + x[1] + K[56], 21);
+			a = b + RotateLeft(a + (c ^ (b | ~d)) + x[12] + K[53], 6);
+			d = a + RotateLeft(d + (b ^ (a | ~c)) + x[3] + K[54], 10);
+			c = d + RotateLeft(c + (a ^ (d | ~b)) + x[10] + K[55], 15);
+			b = c + RotateLeft(b + (d ^ (c | ~a)) + x[1] + K[56], 21);
 
-			a = b + ShiftLeft(a + (c ^ (b | ~d)) + x[8] + K[57], 6);
-			d = a + ShiftLeft(d + (b ^ (a | ~c)) + x[15] + K[58], 10);
-			c = d + ShiftLeft(c + (a ^ (d | ~b)) + x[6] + K[59], 15);
-			b = c + ShiftLeft(b + (d ^ (c | ~a)) + x[13] + K[60], 21);
+			a = b + RotateLeft(a + (c ^ (b | ~d)) + x[8] + K[57], 6);
+			d = a + RotateLeft(d + (b ^ (a | ~c)) + x[15] + K[58], 10);
+			c = d + RotateLeft(c + (a ^ (d | ~b)) + x[6] + K[59], 15);
+			b = c + RotateLeft(b + (d ^ (c | ~a)) + x[13] + K[60], 21);
 
-			a = b + ShiftLeft(a + (c ^ (b | ~d)) + x[4] + K[61], 6);
-			d = a + ShiftLeft(d + (b ^ (a | ~c)) + x[11] + K[62], 10);
-			c = d + ShiftLeft(c + (a ^ (d | ~b)) + x[2] + K[63], 15);
-			b = c + ShiftLeft(b + (d ^ (c | ~a)) + x[9] + K[64], 21);
+			a = b + RotateLeft(a + (c ^ (b | ~d)) + x[4] + K[61], 6);
+			d = a + RotateLeft(d + (b ^ (a | ~c)) + x[11] + K[62], 10);
+			c = d + RotateLeft(c + (a ^ (d | ~b)) + x[2] + K[63], 15);
+			b = c + RotateLeft(b + (d ^ (c | ~a)) + x[9] + K[64], 21);
 		}
 
 		private void PrepareChunkData(byte[] source, int offset, ref uint[] destination)
 		{
-			Buffer.BlockCopy(source, offset, destination, 0, 64);
+			Buffer.BlockCopy(source, offset, destination, 0, BlockLenghBytes);
 		}
 
 		private byte[] GenerateHashResult(uint a, uint b, uint c, uint d)
@@ -230,10 +227,9 @@ namespace VALSAFEN.SharedEverywhere
 			return result;
 		}
 
-		private uint ShiftLeft(uint value, int bits)
+		private uint RotateLeft(uint value, int bits)
 		{
-			uint result = (value << bits) | (value >> (~bits + 1));
-			return result;
+			return (value << bits) | (value >> (~bits + 1));
 		}
 	}
 }
