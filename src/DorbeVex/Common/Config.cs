@@ -120,7 +120,7 @@ namespace DorbeVex.Common
 
 						SoapFormatter formatter = new SoapFormatter();
 						formatter.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
-						formatter.Binder = (System.Runtime.Serialization.SerializationBinder)new CustomSerializationBinder();
+						formatter.Binder = new CustomSerializationBinder();
 						using ( MemoryStream stream = new MemoryStream( Encoding.UTF8.GetBytes( txt ) ) )
 						{
 							return ( formatter.Deserialize( stream ) as Config4_8 );

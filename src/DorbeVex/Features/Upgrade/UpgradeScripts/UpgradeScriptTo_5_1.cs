@@ -78,7 +78,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                 // Inserting in TMachine
                 var columnTMachineID = InsertDataForTMachineInDB51(result);
 
-                InsertSelectionForGivenMachineInDb51_5_1(columnTMachineID, machineID);
+                InsertSelectionForGivenMachineInDb51(columnTMachineID, machineID);
                 InsertBackupSetsForGivenMachineInDb51(columnTMachineID, machineID, idMachine);
                 InsertCountersForGivenMachineInDb51(columnTMachineID, idMachine);
                 InsertDevicesForGivenMachineInDb51(columnTMachineID, machineID);
@@ -142,7 +142,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         /// <summary>
         /// Insert Selection, Exclusions and File types For Given Machine In Db5_1
         /// </summary>
-        private void InsertSelectionForGivenMachineInDb51_5_1(int _machineID, string _oldMachineID)
+        private void InsertSelectionForGivenMachineInDb51(int _machineID, string _oldMachineID)
         {
             Program.Log.Debug("\t... inserting selection of machine {MachineID} into mdb_storage ...", _oldMachineID);
 

@@ -39,17 +39,17 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 
                 // Runs outside any database transaction; settings already saved stay saved if a
                 // later device fails.
-                this.UpgradeScriptTo_5_17A_MigrateImageBackupExcludedVolumesSettinsg();
+                this.UpgradeScriptTo_5_17_ClearProductFolderSettings();
             }
 
         }
 
-        private void UpgradeScriptTo_5_17A_MigrateImageBackupExcludedVolumesSettinsg()
+        private void UpgradeScriptTo_5_17_ClearProductFolderSettings()
         {
             var devices = this.StorageDb.ExecuteQuery("SELECT C_UUID FROM DEVICE");
             // Must be set before UserSettings.Load so the settings are read from the folder being
             // upgraded.
-            DorbeVex.Features.Upgrade.Settings.UserSettings.CommonApplicationDataFolder = this.CommonApplicationDataFolder;
+            UserSettings.CommonApplicationDataFolder = this.CommonApplicationDataFolder;
             foreach (var device in devices)
             {
                 string deviceUuid = device["C_UUID"].ToString();

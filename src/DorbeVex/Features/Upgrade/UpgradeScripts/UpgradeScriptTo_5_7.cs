@@ -106,12 +106,12 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
                             // The stored value is treated as local time and converted to UTC. For
                             // example, 12:00 local at UTC+2 becomes 10:00. Running this twice
                             // would shift the value twice.
-                            var val1 = System.DateTime.SpecifyKind(row.As<DateTime>("lastwritetimeutc"), DateTimeKind.Local);
-                            var val2 = val1.ToUniversalTime();
+                            var localTime = System.DateTime.SpecifyKind(row.As<DateTime>("lastwritetimeutc"), DateTimeKind.Local);
+                            var utcTime = localTime.ToUniversalTime();
 
                             // The update is keyed by path, not rowid, so every row with the same
                             // path gets the value computed for the last of them.
-                            db.ExecuteNonQuery(cmd, val2, path);
+                            db.ExecuteNonQuery(cmd, utcTime, path);
                         }
 
                         transaction.Commit();

@@ -78,7 +78,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
             IReadOnlyCollection<DatabaseRow> rows = StorageDb.ExecuteQuery(UpgradeScriptFor5_9.SelectProfiles);
             foreach (DatabaseRow row in rows)
             {
-                UpgradePassthroughSnapshotRowRow(row);
+                UpgradePassthroughSnapshotRow(row);
             }
         }
 
@@ -86,7 +86,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
         /// Converts both stored UTC schedule times to local time. A bad row is logged by profile
         /// name and skipped.
         /// </summary>
-        private void UpgradePassthroughSnapshotRowRow(DatabaseRow row)
+        private void UpgradePassthroughSnapshotRow(DatabaseRow row)
         {
             string profile = string.Empty;
             try

@@ -75,9 +75,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts
 
             byte[] protectedData = ProtectedData.Protect(original, null, DataProtectionScope.LocalMachine);
 
-            string unprotectedData = Convert.ToBase64String(protectedData);
-
-            return unprotectedData;
+            return Convert.ToBase64String(protectedData);
         }
 
     }

@@ -66,15 +66,13 @@ namespace VALSAFEN.Client.Core.DB.Repositories.Protect.Items
 			{
 				// A path ending in a separator leaves an empty file name, so it can only be a
 				// folder.
-				bool can = !FileName.IsNullOrEmpty();
-				return can;
+				return !FileName.IsNullOrEmpty();
 			}
 		}
 
 		public override string ToString()
 		{
-			string output = string.Format( "[FILENAME]: {0} [FOLDERPATH]: {1}", FileName, FolderPath );
-			return output;
+			return string.Format( "[FILENAME]: {0} [FOLDERPATH]: {1}", FileName, FolderPath );
 		}
 	}
 }
