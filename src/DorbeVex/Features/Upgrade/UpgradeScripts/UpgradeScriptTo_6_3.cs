@@ -108,8 +108,7 @@ namespace DorbeVex.Features.Upgrade.UpgradeScripts {
         /// </summary>
         private string ReencryptSecretKey( string enc ) {
             string dec = StringEncryption.Decrypt( enc );
-            string clearText = this.m_StringProtection.Protect( dec );
-            return clearText;
+            return this.m_StringProtection.Protect( dec );
         }
 
         /// <summary>

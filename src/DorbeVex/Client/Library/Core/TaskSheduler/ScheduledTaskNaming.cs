@@ -20,14 +20,12 @@ namespace DorbeVex.Client.Library.Core.TaskSheduler
 
 		public static string GetExchangeTaskName(string mainTaskPattern, string taskName, bool isExchange2010)
 		{
-			string result = string.Format(GetExchangeTaskNamePattern(mainTaskPattern, isExchange2010), taskName);
-			return result;
+			return string.Format(GetExchangeTaskNamePattern(mainTaskPattern, isExchange2010), taskName);
 		}
 
 		public static string GetMsSqlTaskName(string mainTaskPattern, string taskName, bool isNotCloudSql2005)
 		{
-			string result = string.Format(GetMsSqlTaskNamePattern(mainTaskPattern, isNotCloudSql2005), taskName);
-			return result;
+			return string.Format(GetMsSqlTaskNamePattern(mainTaskPattern, isNotCloudSql2005), taskName);
 		}
 	}
 }
